@@ -1,0 +1,178 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Bloom.QuavoTra.Unity.DataBinding.UI
+{
+	/// <summary>
+	/// Maps numbered keys to record ids; one item exists per distinct rid, no matter how many keys
+	/// point at it.
+	/// </summary>
+	[DisallowMultipleComponent]
+	[BindingTargetType(typeof(ListRidBinding))]
+	[RequireComponent(typeof(ListItem))]
+	[DefaultExecutionOrder(19)]
+	public class ListRidBinding : DBaseDataBinding<KeyValuePair<string, object>>, IBindingTarget<KeyValuePair<string, object>>
+	{
+		private ListItem listItem;
+
+		private Dictionary<string, DBaseSubscriber<string>> ridSubscribers = new Dictionary<string, DBaseSubscriber<string>>();
+		private Dictionary<string, string> allRids = new Dictionary<string, string>();
+		private Dictionary<string, GameObject> ridItems = new Dictionary<string, GameObject>();
+
+		private static Dictionary<string, DBasePathData> allKeyPaths = new Dictionary<string, DBasePathData>();
+		/// <summary>
+		/// Path data per key is cached statically and shared by every instance, e.g. key "3" gives
+		/// "3.rid".
+		/// </summary>
+		private static DBasePathData GetDPath(string key)
+		{
+			if (!allKeyPaths.TryGetValue(key, out var dpath))
+			{
+				dpath = new DBasePathData
+				{
+					RawString = key + ".rid",
+					Array = new string[] { key, "rid" }
+				};
+				allKeyPaths.Add(key, dpath);
+			}
+			return dpath;
+		}
+
+		protected override void Awake()
+		{
+			base.Awake();
+			listItem = GetComponent<ListItem>();
+		}
+		public void UpdateValue(KeyValuePair<string, object> kvp)
+		{
+			var key = kvp.Key;
+			// Keys that are not integers are ignored.
+			if (!int.TryParse(key, out var index))
+			{
+				return;
+			}
+
+			ridSubscribers.TryGetValue(key, out var sub);
+			// A null value drops that key's rid subscription.
+			if (kvp.Value == null)
+			{
+				ridSubscribers.Remove(key);
+				if (sub != null)
+				{
+					sub.Unsubscribe();
+					sub.Retain();
+				}
+				return;
+			}
+
+			sub = GetDPath(key).Build<string>(this);
+			// Add throws if this key already has a subscriber.
+			ridSubscribers.Add(key, sub);
+			if (!sub.TrySubscribe())
+			{
+				ridSubscribers.Remove(key);
+				sub.Retain();
+			}
+		}
+
+		public override void OnSubscribeChanged(IDBaseSubscriber sub0)
+		{
+			var sub = sub0 as DBaseSubscriber<string>;
+			// Notifications that are not for a rid subscriber go to the base binding.
+			if (sub == null || !ridSubscribers.ContainsValue(sub))
+			{
+				base.OnSubscribeChanged(sub0);
+				return;
+			}
+
+			string key = null;
+			foreach (var kvp in ridSubscribers)
+			{
+				if (kvp.Value == sub)
+				{
+					key = kvp.Key;
+					break;
+				}
+			}
+
+			var rid0OK = allRids.TryGetValue(key, out var rid0);
+			var rid1 = sub.Value;
+			string removeRid = rid0OK ? rid0 : null;
+			string addRid = rid1;
+
+			if (!sub.ValueExist)
+			{
+				addRid = null;
+				allRids.Remove(key);
+			}
+			else if (rid1 == rid0)
+			{
+				removeRid = null;
+				addRid = null;
+			}
+			else
+			{
+				// A rid already held by another key keeps its existing item instead of getting a
+				// duplicate.
+				foreach (var kvp in allRids)
+				{
+					if (kvp.Value == rid1)
+					{
+						addRid = null;
+						break;
+					}
+				}
+
+				allRids[key] = rid1;
+				if (ridItems.TryGetValue(rid1, out var item))
+				{
+					// An existing item for this rid is re-notified with the new index.
+					int.TryParse(key, out var index);
+					listItem.UpdateItemIndex(item, index, rid1);
+				}
+			}
+
+			// The old rid's item is kept while any key still maps to it.
+			foreach (var kvp in allRids)
+			{
+				if (kvp.Value == rid0)
+				{
+					removeRid = null;
+					break;
+				}
+			}
+
+			if (addRid == null && removeRid == null)
+			{
+				return;
+			}
+
+			if (addRid != null)
+			{
+				var index = 0;
+				foreach (var kvp in ridSubscribers)
+				{
+					if (kvp.Value == sub)
+					{
+						int.TryParse(key, out index);
+						break;
+					}
+				}
+				// The item is named after its rid, so the same rid gives the same name.
+				ridItems.Add(addRid, listItem.InstantiateItem(index, addRid));
+			}
+			if (removeRid != null)
+			{
+				ridItems.TryGetValue(removeRid, out var item);
+				ridItems.Remove(removeRid);
+				// Recycled to the pool rather than destroyed.
+				listItem.RecycleItem(item);
+			}
+
+			if (listItem.toggleGroup != null)
+			{
+				listItem.toggleGroup.EnsureValidState();
+			}
+		}
+	}
+}

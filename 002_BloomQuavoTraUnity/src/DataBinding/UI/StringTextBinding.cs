@@ -1,0 +1,13 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Bloom.QuavoTra.Unity.DataBinding.UI
+{
+	/// <summary>
+	/// Runs at order 20, after the list bindings at 19.
+	/// </summary>
+	[RequireComponent(typeof(Text))]
+	[BindingTargetType(typeof(TextStringTarget))]
+	[DefaultExecutionOrder(20)]
+	public class StringTextBinding : DBaseDataBinding<string> { }
+}

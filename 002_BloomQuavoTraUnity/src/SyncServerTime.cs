@@ -1,0 +1,43 @@
+using System;
+using Bloom.QuavoTra.Common;
+using Bloom.QuavoTra.Gameplay;
+using Bloom.QuavoTra.Gameplay.OnlineServer;
+using MessagePack;
+using UnityEngine;
+
+namespace Bloom.QuavoTra.Unity
+{
+    [MessageName("sync_time")]
+    [MessagePackObject]
+    public struct SyncServerTime : IAutoProcessMessage
+    {
+        /// <summary>
+        /// MessagePack array index; changing it breaks messages already serialized.
+        /// </summary>
+        [Key(0)]
+        public double time;
+
+        public void Process()
+        {
+            // Must be set before the delegate is made: binding a struct method boxes a copy, and
+            // that copy keeps this value.
+            syncedTime = Time.unscaledTime;
+            // Stored in milliseconds as an int, e.g. 12.5 s → 12500.
+            Singleton<DBase>.Instance.Set(new string[] { "System", "SyncTime" }, (int)(Time.unscaledTime * 1000f));
+
+            Action processFunc = ProcessTimeMessage;
+            Singleton<ThreadManager>.Instance.UnregisterUpdateFromMain(processFunc);
+            Singleton<ThreadManager>.Instance.RegisterUpdateOnMain(processFunc);
+            Application.quitting += () =>
+            {
+                Singleton<ThreadManager>.Instance.UnregisterUpdateFromMain(processFunc);
+            };
+        }
+
+        private float syncedTime;
+        void ProcessTimeMessage()
+        {
+            Game.ProcessTimeMessage(Time.unscaledTime - syncedTime);
+        }
+    }
+}

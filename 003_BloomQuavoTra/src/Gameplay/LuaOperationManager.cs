@@ -1,0 +1,17 @@
+using Bloom.QuavoTra.Common;
+using XLua;
+
+namespace Bloom.QuavoTra.Gameplay
+{
+    public class LuaOperationManager : Singleton<LuaOperationManager>
+    {
+        /// <summary>
+        /// 加载Lua运营片段到xlua
+        /// </summary>
+        public void LoadLuaOperation(string filePath, string name1, byte[] chunk)
+        {
+            Log.Info("OperationManager.Lua", "Load lua operation {0}", name1);
+            xLuaManager.Instance.DoScript(chunk, filePath, table => table.ForEach<string, LuaFunction>((name, func) => xLuaManager.Instance.SetGlobal(name, func)), null);
+        }
+    }
+}
