@@ -193,6 +193,7 @@ namespace Bloom.QuavoTra.Common
 
                 public override void DebugPrint(IteratePath path)
                 {
+                    Log.Info("DBase", "{0} = {1}", string.Join(".", path.Span.ToArray()), Value);
                 }
 
                 //================ Abstract ================
@@ -410,7 +411,7 @@ namespace Bloom.QuavoTra.Common
                             {
                                 if (GetTargetDescendantNode(d, Node, Target) == l.Target
                                     || l.Target.parent == Target)
-                                    d.DeleteData(false);
+                                    d.DeleteData(false, false);
                             }
                         }
                         IteratingNodePool.Release(queue);
@@ -664,9 +665,9 @@ namespace Bloom.QuavoTra.Common
 
                 public override bool CompareData(NodeData other)
                 {
-                    if (!(other is LinkData link))
+                    if (!(other is ListData list))
                         return false;
-                    return link.Node == Node && link.Target == Target;
+                    return list.Node == Node && list.Target == Target;
                 }
 
                 public override void Retain()
@@ -697,7 +698,7 @@ namespace Bloom.QuavoTra.Common
                         {
                             var d = queue.Dequeue();
                             if (d.data is LinkData)
-                                d.DeleteData(false);
+                                d.DeleteData(false, false);
                         }
 
                         IteratingNodePool.Release(queue);
@@ -1628,6 +1629,11 @@ namespace Bloom.QuavoTra.Common
                     }
                 }
 
+                foreach (var pair in from)
+                {
+                    CloneNodeTreeData(pair.Value, to.QueryNode(pair.Key, true));
+                }
+
                 var keys = ListPool<string>.Request();
                 try
                 {
@@ -1636,7 +1642,7 @@ namespace Bloom.QuavoTra.Common
                     foreach (var key in keys)
                     {
                         var to_child = to.QueryNode(key);
-                        if (!(to_child.data != null && !to_child.data.IsIndependent))
+                        if (to_child != null && !(to_child.data != null && !to_child.data.IsIndependent))
                         {
                             var from_child = from.QueryNode(key);
                             if (from_child == null || !from_child.HasData)
@@ -1647,11 +1653,6 @@ namespace Bloom.QuavoTra.Common
                 finally
                 {
                     ListPool<string>.Release(keys);
-                }
-
-                foreach (var pair in from)
-                {
-                    CloneNodeTreeData(pair.Value, to.QueryNode(pair.Key, true));
                 }
             }
 
@@ -1815,13 +1816,12 @@ namespace Bloom.QuavoTra.Common
             }
 
             /// <summary>
-            /// Records the flag value from before the first change only. The dictionary write
-            /// overwrites it on every call, so PublishChildData compares against the most recent
-            /// prior value.
+            /// Records the flag value from before the first change only, so PublishChildData
+            /// compares against the value from before the batch.
             /// </summary>
             protected virtual void SetNodeChildDataWithoutPublish(bool has)
             {
-                CachedNodeHasChildData[this] = hasChildData;
+                if (!CachedNodeHasChildData.ContainsKey(this)) CachedNodeHasChildData[this] = hasChildData;
                 hasChildData = has;
             }
 
@@ -2424,6 +2424,7 @@ namespace Bloom.QuavoTra.Common
                 {
                     return enumerator.MoveNext();
                 }
+                public int Current => enumerator.Current;
                 private ReadOnlySpan<int>.Enumerator enumerator;
                 public Enumerator(ReadOnlySpan<int>.Enumerator enumerator)
                 {

@@ -361,10 +361,10 @@ namespace Bloom.QuavoTra.Network
 
                 try
                 {
-                    // A false return means it finished at once and Completed will not fire; that
-                    // path is reported as an error rather than handled as success.
+                    // A false return means it finished at once and Completed will not fire, so
+                    // the completion is handled here.
                     if (!conn.ConnectAsync(connSAEA))
-                        HandleException(new Exception("To start connecting failed"));
+                        OnConnCompleted(conn, connSAEA);
                 }
                 catch (Exception e)
                 {
@@ -430,7 +430,7 @@ namespace Bloom.QuavoTra.Network
 
             // 异步从远程主机接收数据
             if (!conn.ReceiveAsync(recvSAEA))
-                HandleException(new Exception("To start receiving failed"));
+                OnRecvCompleted(conn, recvSAEA);
         }
 
         // 发送数据到服务端
@@ -456,7 +456,7 @@ namespace Bloom.QuavoTra.Network
                 sendSAEA.SetBuffer(0, lenTS);
             }
             if (!conn.SendAsync(sendSAEA))
-                HandleException(new Exception("To start sending failed"));
+                ThreadPool.QueueUserWorkItem(_ => OnSendCompleted(conn, sendSAEA));
         }
 
         void HandleConnectionOpen()
@@ -640,8 +640,12 @@ namespace Bloom.QuavoTra.Network
                 if (remain > 0)
                     Array.Copy(buf, finished, buf, 0, remain);
 
-                // Blocks this I/O thread until Send or Dispose signals.
-                sendSignal.WaitOne();
+                // Blocks this I/O thread until Send or Dispose signals, unless bytes are still
+                // unsent or queued.
+                bool more;
+                lock (sendCache) more = sendCache.Available > 0;
+                if (remain == 0 && !more)
+                    sendSignal.WaitOne();
                 if (saea == null)
                     return;
                 else if (state != ConnectionState.Connected)

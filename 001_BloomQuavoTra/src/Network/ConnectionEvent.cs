@@ -1,0 +1,9 @@
+namespace Bloom.QuavoTra.Network
+{
+    public enum ConnectionEvent
+    {
+        Open,
+        Close,
+        Error,
+    }
+}
