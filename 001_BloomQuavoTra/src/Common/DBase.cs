@@ -353,6 +353,7 @@ namespace Bloom.QuavoTra.Common
                     var keys = ListPool<string>.Request();
                     foreach (var pair in Target)
                     {
+                        if (!pair.Value.HasData) continue;
                         if (node.ContainsKey(pair.Key))
                             continue;
 
@@ -780,6 +781,7 @@ namespace Bloom.QuavoTra.Common
                         factory.Begin();
                     foreach (var child in Target)
                     {
+                        if (!child.Value.HasData) continue;
                         if (child.Key == "__list_update")
                             continue;
                         if (factory != null && !factory.PreFilter(child.Key))
@@ -1841,7 +1843,7 @@ namespace Bloom.QuavoTra.Common
             protected virtual void SetNodeData(NodeData data)
             {
                 if (this.data != null && this.data.CompareData(data))
-                    return;
+                { data?.Retain(); return; }
 
                 if (!CachedNodeData.TryGetValue(this, out var cd))
                 {
@@ -1990,17 +1992,18 @@ namespace Bloom.QuavoTra.Common
             {
                 var old_child_data = CachedNodeHasChildData[this];
                 CachedNodeHasChildData.Remove(this);
+                var oldSelf = CachedNodeData.TryGetValue(this, out var c) ? c != null && c.ContainsData : HasSelfData;
 
                 if (!old_child_data)
                 {
-                    if (hasChildData)
+                    if (hasChildData && !oldSelf)
                     {
                         ExecuteDataPublish(DataExistence.Created);
                     }
                 }
                 else
                 {
-                    if (!hasChildData && !HasSelfData)
+                    if (!hasChildData && !HasSelfData && !oldSelf)
                     {
                         ExecuteDataPublish(DataExistence.Deleted);
                     }
@@ -2831,9 +2834,7 @@ namespace Bloom.QuavoTra.Common
 
         public void UnsubscribeExistence(ReadOnlySpan<string> path, Action<DataExistence> onChange)
         {
-            // EnsureNode never returns null, so this call may create the node, which is then
-            // collected if it stays empty.
-            var node = treeRoot.EnsureNode(path);
+            var node = treeRoot.QueryNode(path);
             var result = TreeNode.SubscribeResult.NoSubscriber;
             if (node != null)
                 result = node.UnsubscribeExistence(onChange);
@@ -2863,7 +2864,7 @@ namespace Bloom.QuavoTra.Common
 
         public void UnsubscribeChild(ReadOnlySpan<string> path, Action<string, bool> onChange)
         {
-            var node = treeRoot.EnsureNode(path);
+            var node = treeRoot.QueryNode(path);
             var result = TreeNode.SubscribeResult.NoSubscriber;
             if (node != null)
                 result = node.UnsubscribeChildExistence(onChange);

@@ -28,9 +28,9 @@ namespace Bloom.QuavoTra.Common
         {
             if (lazyInstance.IsValueCreated)
             {
-                // If the instance was already created as U or as a base of U, it is kept.
+                // If the instance was already created as U (or a subtype of U), it is kept.
                 // Otherwise it is reset, so the next Instance access returns the new U.
-                if (Instance.GetType().IsAssignableFrom(typeof(U)))
+                if (Instance is U)
                 {
                     return;
                 }

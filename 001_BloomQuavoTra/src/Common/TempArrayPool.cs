@@ -13,12 +13,13 @@ namespace Bloom.QuavoTra.Common
     public static class TempArrayPool<T>
     {
         /// <summary>
-        /// A bump allocator over the shared Data array. Alloc appends at End, and End moves back
+        /// A bump allocator over its own data array. Alloc appends at End, and End moves back
         /// only when the newest segment is freed.
         /// </summary>
         struct AllocList
         {
             List<KeyValuePair<ArraySegment<T>, int>> records;
+            T[] data;
             public int Start;//public for debug
             public int End;
 
@@ -28,7 +29,7 @@ namespace Bloom.QuavoTra.Common
             {
                 // A count larger than the room left past End makes the ArraySegment constructor
                 // throw ArgumentException.
-                ArraySegment<T> range = new ArraySegment<T>(Data, End, count);
+                ArraySegment<T> range = new ArraySegment<T>(data, End, count);
                 records.Add(new KeyValuePair<ArraySegment<T>, int>(range, count));
                 End += count;
                 return range;
@@ -78,15 +79,15 @@ namespace Bloom.QuavoTra.Common
             public AllocList(int capacity)
             {
                 this.records = new List<KeyValuePair<ArraySegment<T>, int>>(capacity);
+                this.data = new T[SIZE];
                 this.Start = 0;
                 this.End = 0;
             }
         }
         /// <summary>
-        /// One 128-element buffer per T, shared by both lists.
+        /// One 128-element buffer per T for each of the two lists.
         /// </summary>
         const int SIZE = 128;
-        static readonly T[] Data = new T[SIZE];
         //两块数据，第二块可能可能有也可能没有
         static AllocList list1 = new AllocList(2);
         static AllocList list2 = new AllocList(2);
