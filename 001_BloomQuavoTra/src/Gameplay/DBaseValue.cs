@@ -212,8 +212,9 @@ namespace Bloom.QuavoTra.Gameplay
                 PathBuffer[idx] = Singleton<DBase>.Instance.GetIndexPathName(i);
                 ReadElement(ref reader, idx + 1, mode);
             }
-            // In Set mode indices past the new length are deleted, e.g. old Count 5 and new 3
-            // deletes indices 3 and 4, then Count is written.
+            // In Set mode indices past the new length are deleted, last first so Delete's list
+            // shift moves nothing, e.g. old Count 5 and new 3 deletes indices 4 and 3, then Count
+            // is written.
             if (mode == ReadMode.Set)
             {
                 PathBufferDepth = idx + 1;
@@ -223,7 +224,7 @@ namespace Bloom.QuavoTra.Gameplay
                 {
                     if (oldSize > count)
                     {
-                        for (var i = count; i < oldSize; ++i)
+                        for (var i = oldSize - 1; i >= count; --i)
                         {
                             PathBuffer[idx] = Singleton<DBase>.Instance.GetIndexPathName(i);
                             Singleton<DBase>.Instance.Delete(path);

@@ -14,7 +14,7 @@ namespace Bloom.QuavoTra.Gameplay
             IUpdatableObject obj = (object)Singleton<EntityManager>.Instance.GetObjectByRID(rid) as IUpdatableObject;
             if (obj == null)
             {
-                Log.Warning("EntityInit", "Try to init a not updatable object: {0}", obj);
+                Log.Warning("EntityInit", "Try to init a not updatable object: {0}", rid);
                 return;
             }
             var prop = reader.ReadString();

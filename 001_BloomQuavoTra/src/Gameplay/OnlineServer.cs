@@ -385,7 +385,7 @@ namespace Bloom.QuavoTra.Gameplay
 
         /// <summary>
         /// Layout: float frame time followed by one message. If the time equals the last processed
-        /// frame, the message runs now.
+        /// frame, the message runs now and is not buffered.
         /// </summary>
         private void OnTimeMessageProcess(Memory<byte> data) {
             var reader = new MessagePackReader(data);
@@ -393,9 +393,10 @@ namespace Bloom.QuavoTra.Gameplay
             int offset = (int)reader.Consumed;
             // 游戏帧已经超过了msg帧测量，将时戳后的信息直接解包
             if (Math.Abs(time - processedTime) < float.Epsilon)
+            {
                 OnMessageProcess(data.Slice(offset));
-            // The message is also buffered when it was run now, so ProcessTimeMessage will run it
-            // a second time for that frame.
+                return;
+            }
             reader.Skip();
             int size = (int)reader.Consumed;
             // A rented block may be bigger than asked for. Handlers read the full Memory, and
@@ -478,16 +479,19 @@ namespace Bloom.QuavoTra.Gameplay
         }
 
         public void SendRequest<T, U>(T request, Action<U> success, Action timeout) {
-            // When not connected, timeout runs at once, yet the request is still queued and sent,
-            // so timeout can run again after 4 s.
-            if (!Connected)
+            // When not connected, timeout runs at once and nothing is queued.
+            if (!Connected) {
                 timeout.SafeInvoke();
+                return;
+            }
             SendRequest(requestManager.CreateRequest(request, success, timeout));
         }
 
         public void SendRequest<T>(T request, Action success, Action timeout) {
-            if (!Connected)
+            if (!Connected) {
                 timeout.SafeInvoke();
+                return;
+            }
             SendRequest(requestManager.CreateRequest(request, success, timeout));
         }
 

@@ -27,10 +27,6 @@ namespace Bloom.QuavoTra.Network
         /// </summary>
         struct Message
         {
-            /// <summary>
-            /// Only the first 4 of the 5 bytes are compared, so any body starting with those 4
-            /// bytes is treated as ping or pong.
-            /// </summary>
             public readonly static ArraySegment<byte> PING = new ArraySegment<byte>(PingArr, 0, 4);
             public readonly static ArraySegment<byte> PONG = new ArraySegment<byte>(PongArr, 0, 4);
             
@@ -66,16 +62,12 @@ namespace Bloom.QuavoTra.Network
 
             public bool IsPing()
             {
-                Span<byte> ping = PING.AsSpan();
-                // Reads the first 4 bytes even when Length is below 4, so leftover bytes from an
-                // earlier message can still match.
-                return ping.SequenceEqual(new ReadOnlySpan<byte>(data, 0, ping.Length));
+                return Length == PingArr.Length && Body.AsSpan().SequenceEqual(PingArr);
             }
 
             public bool IsPong()
             {
-                Span<byte> pong = PONG.AsSpan();
-                return pong.SequenceEqual(new ReadOnlySpan<byte>(data, 0, pong.Length));
+                return Length == PongArr.Length && Body.AsSpan().SequenceEqual(PongArr);
             }
         }
 
@@ -285,7 +277,7 @@ namespace Bloom.QuavoTra.Network
         public void Dispose()
         {
             // Read the socket before disposing the args that hold it.
-            var conn = connSAEA.ConnectSocket;
+            var conn = connSAEA.UserToken as Socket;
 
             connSAEA.Completed -= OnConnCompleted;
             connSAEA.Dispose();
@@ -327,6 +319,7 @@ namespace Bloom.QuavoTra.Network
 
             lock (recvCache) { recvCache.Reset(); }
             lock (sendCache) { sendCache.Reset(); }
+            currentMessage.Reset();
         }
 
         public void ConnectServer(string host, int port)
@@ -423,6 +416,7 @@ namespace Bloom.QuavoTra.Network
             var conn = connSAEA.UserToken as Socket;
 
             // Polls the receive buffer once per main-thread frame.
+            StopRecvMessage();
             ThreadManager.Instance.RegisterUpdateOnMain(HandleRecvMessage);
 
             // 为异步接收设置必要的参数
@@ -497,8 +491,8 @@ namespace Bloom.QuavoTra.Network
         }
 
         /// <summary>
-        /// Takes 10 bytes only when a full header is buffered. On a bad magic the bytes are already
-        /// consumed and Length stays 0, so the next frame reads from the wrong place.
+        /// Takes 10 bytes only when a full header is buffered. A bad magic resets the connection,
+        /// as an oversized body does.
         /// </summary>
         bool ReadHeader()
         {
@@ -515,6 +509,7 @@ namespace Bloom.QuavoTra.Network
             if (magic != MAGIC_HEADER)
             {
                 Log.Warning("Network.Decode", "Magic number wrong: {0}", magic);
+                HandleError(SocketError.ProtocolNotSupported);
                 return false;
             }
             var length = EndianBitConverter.BigEndian.ToUInt32(headData.Slice(6));
@@ -547,7 +542,8 @@ namespace Bloom.QuavoTra.Network
         void HandleError(SocketError error)
         {
             // A failure tears everything down and rebuilds it, so the connection object can
-            // reconnect.
+            // reconnect. As in Close, the state goes first, so a waiting send thread stops.
+            state = ConnectionState.None;
             Dispose();
             Init();
 
@@ -681,6 +677,7 @@ namespace Bloom.QuavoTra.Network
 
         void OnPing()
         {
+            Send(PongArr, (w, d) => { d.CopyTo(w.GetSpan(d.Length)); w.Advance(d.Length); });
         }
 
         void OnPong()
