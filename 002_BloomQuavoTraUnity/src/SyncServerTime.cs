@@ -1,7 +1,7 @@
 using System;
 using Bloom.QuavoTra.Common;
 using Bloom.QuavoTra.Gameplay;
-using Bloom.QuavoTra.Gameplay.OnlineServer;
+using static Bloom.QuavoTra.Gameplay.OnlineServer;
 using MessagePack;
 using UnityEngine;
 

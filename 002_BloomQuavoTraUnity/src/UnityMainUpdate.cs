@@ -3,7 +3,7 @@ namespace Bloom.QuavoTra.Unity
     /// <summary>
     /// Execution order 1 puts this Update after default-order scripts in each frame.
     /// </summary>
-    [UnityEngine.DefaultExecutionOrderAttribute(1)]
+    [UnityEngine.DefaultExecutionOrder(1)]
     public class UnityMainUpdate : UnityEngine.SingletonComponent<UnityMainUpdate>
     {
         /// <summary>

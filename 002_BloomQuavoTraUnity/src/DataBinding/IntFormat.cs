@@ -1,5 +1,6 @@
 using System.Globalization;
 using Bloom.QuavoTra.Common.Format;
+using ExcelNumberFormat;
 using UnityEngine;
 
 namespace Bloom.QuavoTra.Unity.DataBinding
