@@ -1,3 +1,4 @@
+// Stand-in replacement for xLua over NLua: xLua's own enums and delegates, moved here from 003 so that 003 and LuaDLL share one LuaTypes.
 using System;
 using UnityEngine;
 using UnityEngine.Serialization;

@@ -505,7 +505,7 @@ end
 
             void SubCallback(DBase.DataExistence exist)
             {
-                OnChange.SafeInvoke(exist != DataExistence.NoData, null);
+                OnChange.SafeInvoke(exist != DataExistence.Deleted, null);
             }
         }
 
