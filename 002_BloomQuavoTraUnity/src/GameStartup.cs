@@ -7,8 +7,8 @@ namespace Bloom.QuavoTra.Unity
 {
     /// <summary>
     /// The start-up component of the first scene: pumps ThreadManager through UnityMainUpdate,
-    /// registers UIManager's messages, makes GameplayOnline the Gameplay instance and connects it
-    /// to the game server set in the scene.
+    /// registers UIManager's messages, checks for content updates, makes GameplayOnline the
+    /// Gameplay instance and connects it to the game server set in the scene.
     /// </summary>
     public class GameStartup : MonoBehaviour
     {
@@ -27,6 +27,7 @@ namespace Bloom.QuavoTra.Unity
         {
             UnityMainUpdate.Instance.Init();
             UIManager.Instance.Init();
+            AddressablesAssetManager.Instance.StartCheckContentUpdate();
 
             Singleton<Gameplay.Gameplay>.RegisterInstanceType<GameplayOnline>();
             var game = (GameplayOnline)Gameplay.Gameplay.Instance;

@@ -159,7 +159,7 @@ namespace Bloom.QuavoTra.Unity
                 base.transform.localPosition = targetPosition;
             }
 
-            var euler = base.transform.eulerAngles;
+            var euler = base.transform.eulerAngles - originRotation;
 
             if (!float.IsInfinity(rotateScale) && !float.IsNaN(rotateScale))
             {

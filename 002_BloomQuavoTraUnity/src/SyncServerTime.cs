@@ -19,8 +19,7 @@ namespace Bloom.QuavoTra.Unity
 
         public void Process()
         {
-            // Must be set before the delegate is made: binding a struct method boxes a copy, and
-            // that copy keeps this value.
+            // Static, so every sync_time shares one handler and the latest time.
             syncedTime = Time.unscaledTime;
             // Stored in milliseconds as an int, e.g. 12.5 s → 12500.
             Singleton<DBase>.Instance.Set(new string[] { "System", "SyncTime" }, (int)(Time.unscaledTime * 1000f));
@@ -34,8 +33,8 @@ namespace Bloom.QuavoTra.Unity
             };
         }
 
-        private float syncedTime;
-        void ProcessTimeMessage()
+        private static float syncedTime;
+        static void ProcessTimeMessage()
         {
             Game.ProcessTimeMessage(Time.unscaledTime - syncedTime);
         }

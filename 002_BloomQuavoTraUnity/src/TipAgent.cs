@@ -107,8 +107,12 @@ namespace Bloom.QuavoTra.Unity
         public void OnInstantiateFromTemplate(GameObject template, GameObject origin, GameObject instance, int index, string name)
         {
             // Makes the category distinct per copy: "Reward" with index 2 becomes "Reward.2", and
-            // the name is used when the index is negative. The manager keys agents by this string.
-            Category = $"{Category}.{(index >= 0 ? index.ToString() : name)}";
+            // the name is used when the index is negative. The manager keys agents by this string,
+            // so a registered copy moves to its new key.
+            var registered = isActiveAndEnabled;
+            if (registered) SingletonComponent<TipGameObjectManager>.Instance.Unregister(this);
+            Category = $"{origin.GetComponent<TipAgent>().Category}.{(index >= 0 ? index.ToString() : name)}";
+            if (registered) SingletonComponent<TipGameObjectManager>.Instance.Register(this);
         }
 
         /// <summary>

@@ -31,6 +31,10 @@ namespace Bloom.QuavoTra.Unity
             queuedTips = new();
         }
 
+        /// <summary>
+        /// Awake already registers with TipManager, so calling Instance.Init() only makes the
+        /// manager exist before the first tip.
+        /// </summary>
         public void Init()
         {
         }
@@ -90,14 +94,8 @@ namespace Bloom.QuavoTra.Unity
                 queuedTips.Add(queneName, new Queue<GameObject>());
             }
 
-            var tips = queuedTips[queneName];
-            tips.Enqueue(go);
-            // Starts at once only when the new tip is alone; otherwise Update starts it when its
-            // turn comes.
-            if (tips.Count <= 1)
-            {
-                RunQueue(tips);
-            }
+            // Update starts it when its turn comes, after ShowTip has recorded its id.
+            queuedTips[queneName].Enqueue(go);
         }
 
         /// <summary>

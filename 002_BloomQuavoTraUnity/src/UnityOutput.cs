@@ -5,7 +5,8 @@ using UnityEngine;
 namespace Bloom.QuavoTra.Unity
 {
     /// <summary>
-    /// Writes log lines to the Unity console, with the Unity severity of the level.
+    /// Writes log lines to the Unity console, with the Unity severity of the level; Normal (an
+    /// Assert by LogUnityEx) is written as a plain Debug.Log.
     /// </summary>
     public class UnityOutput : ILogOutput
     {
@@ -30,7 +31,6 @@ namespace Bloom.QuavoTra.Unity
                 switch (level.ToUnityLogType())
                 {
                     case LogType.Exception:
-                    case LogType.Assert:
                     case LogType.Error:
                         Debug.LogError(text);
                         break;

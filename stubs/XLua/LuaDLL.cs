@@ -68,13 +68,25 @@ namespace XLua.LuaDLL
         [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
         static extern int lua_error(IntPtr L);
 
+        [ThreadStatic] static bool errorPending;
+
         /// <summary>
-        /// Raises a Lua error with message. It does not return: valid only as a raw callback's tail
-        /// (return LuaDLL.luaL_error(L, ...)), never with managed frames between it and the callback.
+        /// Raises a Lua error with message once the raw callback (registered through Utils.RegisterFunc)
+        /// has returned: a longjmp from here would leave a catch block (where xLua's wraps call it)
+        /// unfinished, which breaks CoreCLR's exception handling.
         /// </summary>
         public static int luaL_error(IntPtr L, string message)
         {
             KeraLua.Lua.FromIntPtr(L).PushString(message);
+            errorPending = true;
+            return 1;
+        }
+
+        /// <summary>The tail of a raw callback: raises the error that luaL_error left, if any.</summary>
+        internal static int RaisePendingError(IntPtr L, int results)
+        {
+            if (!errorPending) return results;
+            errorPending = false;
             return lua_error(L);
         }
     }

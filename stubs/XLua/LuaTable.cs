@@ -220,6 +220,15 @@ namespace XLua
 
         public new object[] Call(params object[] args) => Invoke(args, null);
 
+        /// <summary>Handles of the same Lua function (Equals) hash alike: by the function's address.</summary>
+        public override int GetHashCode()
+        {
+            env.translator.Push(env.L, this);
+            var p = env.L.ToPointer(-1);
+            env.L.Pop(1);
+            return p.GetHashCode();
+        }
+
         /// <summary>The function as a delegate of type T.</summary>
         public T Cast<T>()
         {

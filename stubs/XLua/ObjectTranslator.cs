@@ -55,6 +55,12 @@ namespace XLua
             return getRawNetObject(KeraLua.Lua.FromIntPtr(L), index);
         }
 
+        /// <summary>The Lua value at index as type (a delegate for a function), as 003's raw wraps take their arguments.</summary>
+        public object GetObject(IntPtr L, int index, Type type)
+        {
+            return ToObject(KeraLua.Lua.FromIntPtr(L), index, type);
+        }
+
         /// <summary>loader runs when an object of exactly this type is first pushed; it may add raw methods through Utils.</summary>
         public void DelayWrapLoader(Type type, Action<IntPtr> loader)
         {
@@ -330,7 +336,7 @@ namespace XLua
         public static void RegisterFunc(IntPtr L, int idx, string name, LuaDLL.lua_CSFunction func)
         {
             var l = KeraLua.Lua.FromIntPtr(L);
-            KeraLua.LuaFunction f = p => func(p);
+            KeraLua.LuaFunction f = p => LuaDLL.Lua.RaisePendingError(p, func(p));
             lock (pinned) pinned.Add(f);
             l.PushString(name);
             l.PushCFunction(f);

@@ -152,9 +152,9 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             if (target != null)
             {
                 // Checked before the loop below so it never indexes past the end of
-                // overridePathNodes.
-                if (target.overridePathNodes.Count > overridePathNodes.Count) return true;
-                while (depth_index < target.Depth)
+                // overridePathNodes. Only the target's first target_depth nodes are the prefix.
+                if (target_depth > overridePathNodes.Count) return true;
+                while (depth_index < target_depth)
                 {
                     if (target.overridePathNodes[depth_index] != overridePathNodes[depth_index])
                         return true;
@@ -579,6 +579,13 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             if (value >= count) value = 0;
 
             using var full_path2 = GetFullPath();
+
+            // Without a linked target the index is changed directly in this path.
+            if (linkTarget == null)
+            {
+                UpdatePathNodeValue(depth_index, null, value);
+                return;
+            }
 
             // Walks up from the linked target, recording sibling indexes until it reaches the
             // context whose path matches this one, then tries that context's siblings in order to

@@ -473,6 +473,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
 
             foreach (var subscriber in subscribers)
             {
+                if (subscriber == null) continue;
                 // Unsubscribes before Retain, because Retain clears the component and path that
                 // Unsubscribe needs.
                 if (subscriber.IsSubscribed)
@@ -491,8 +492,8 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         }
 
         /// <summary>
-        /// Only sizes the array. Derived Awake methods fill it, and null Datum leaves subscribers
-        /// unassigned.
+        /// Only sizes the array. Derived Awake methods fill it (and size it themselves when no
+        /// deserialization ran).
         /// </summary>
         public virtual void OnAfterDeserialize()
         {
@@ -529,6 +530,17 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         protected virtual void Initialize()
         {
             initialized = true;
+            // Targets not filled in by the editor: the [BindingTargetType] target on this GameObject.
+            if (Targets == null)
+            {
+                var type = ((BindingTargetType)Attribute.GetCustomAttribute(GetType(), typeof(BindingTargetType)))?.TargetType;
+                var target = type == null ? null
+                    : typeof(Component).IsAssignableFrom(type) ? new BindingTargetComponent { Component = GetComponent(type) }
+                    : (IBindingTargetData)Activator.CreateInstance(type);
+                if (target != null) target.GameObject = gameObject;
+                Targets = target == null ? new IBindingTargetData[0] : new[] { target };
+            }
+
             foreach (var target in Targets)
             {
                 target.Initialize();

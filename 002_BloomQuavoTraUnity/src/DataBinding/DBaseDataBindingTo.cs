@@ -13,13 +13,15 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         protected override void Awake()
         {
             base.Awake();
-            if (PathDatum.Datum == null)
+            if (PathDatum.Datum == null || PathDatum.Datum.Length == 0)
             {
-                // With no configured path, one empty path is created. TrySubscribe then warns that
-                // no binding path is set.
+                // With no configured path, one empty path is created: it binds the context's own
+                // node, or TrySubscribe warns that no binding path is set.
                 PathDatum.Datum = new DBasePathData[] { new DBasePathData { RawString = "", Array = new string[0] } };
             }
 
+            // Sized here too, for a component that no deserialization ran on.
+            if (subscribers?.Length != PathDatum.Datum.Length) subscribers = new IDBaseSubscriber[PathDatum.Datum.Length];
             subscriber = PathDatum.Datum[0].Build<TS>(this);
         }
 
@@ -62,6 +64,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         protected override void Awake()
         {
             base.Awake();
+            if (subscribers?.Length != PathDatum.Datum.Length) subscribers = new IDBaseSubscriber[PathDatum.Datum.Length];
             subscriber1 = PathDatum.Datum[0].Build<TS1>(this);
             subscriber2 = PathDatum.Datum[1].Build<TS2>(this);
         }

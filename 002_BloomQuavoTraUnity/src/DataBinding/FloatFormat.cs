@@ -18,7 +18,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         public void UpdateValue(float value)
         {
             // The formatter is built lazily on first value and then reused.
-            if (formatter == null && formatString != null)
+            if (formatter == null)
             {
                 formatter = new NumberFormat(formatString);
             }

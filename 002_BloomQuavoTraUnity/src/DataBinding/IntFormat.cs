@@ -18,7 +18,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         private void UpdateValue(object value)
         {
             // Built once on the first value and reused afterwards.
-            if (formatter == null && formatString != null)
+            if (formatter == null)
             {
                 formatter = new NumberFormat(formatString);
             }

@@ -24,10 +24,12 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             base.Awake();
 
             // With no path set, an empty path is used.
-            if (PathDatum.Datum == null)
+            if (PathDatum.Datum == null || PathDatum.Datum.Length == 0)
             {
                 PathDatum.Datum = new DBasePathData[] { new DBasePathData() {RawString = "", Array = new string[0]} };
             }
+
+            if (subscribers?.Length != PathDatum.Datum.Length) subscribers = new IDBaseSubscriber[PathDatum.Datum.Length];
 
             // Subscribes to whether the path exists, not its value.
             subscriber = PathDatum.Datum[0].BuildExistence(this);

@@ -184,9 +184,9 @@ end
             Singleton<DBase>.RegisterInstanceType<xLuaDBase>();
         }
 
-        private Dictionary<string, List<TipSubscribeDelegate>> allTipCallbacks = new Dictionary<string, List<TipSubscribeDelegate>>();
-        private List<TipSubscribeDelegate> executingTipCallbacks = new List<TipSubscribeDelegate>();
-        private Dictionary<Action<bool, string>, LuaSubNode> allSubNode = new Dictionary<Action<bool, string>, LuaSubNode>();
+        private Dictionary<string, List<LuaFunction>> allTipCallbacks = new Dictionary<string, List<LuaFunction>>();
+        private List<LuaFunction> executingTipCallbacks = new List<LuaFunction>();
+        private Dictionary<(string, LuaFunction), LuaSubNode> allSubNode = new Dictionary<(string, LuaFunction), LuaSubNode>();
         private LuaTable rootTable;
         private xLuaTreeNode rootNode;
 
@@ -208,9 +208,9 @@ end
             {
                 TipManager.UnsubscribeTip(pair.Key, OnTipCallback);
             }
-            allTipCallbacks = new Dictionary<string, List<TipSubscribeDelegate>>();
-            executingTipCallbacks = new List<TipSubscribeDelegate>();
-            allSubNode = new Dictionary<Action<bool, string>, LuaSubNode>();
+            allTipCallbacks = new Dictionary<string, List<LuaFunction>>();
+            executingTipCallbacks = new List<LuaFunction>();
+            allSubNode = new Dictionary<(string, LuaFunction), LuaSubNode>();
         }
 
         protected override void ResetTree()
@@ -396,11 +396,12 @@ end
         }
 
 
-        public bool LuaSubscribeTip(string category, TipSubscribeDelegate callback)
+        // Kept as Lua functions, not delegates: each call from Lua brings a new delegate.
+        public bool LuaSubscribeTip(string category, LuaFunction callback)
         {
             if (!allTipCallbacks.TryGetValue(category, out var list))
             {
-                list = new List<TipSubscribeDelegate>();
+                list = new List<LuaFunction>();
                 allTipCallbacks.Add(category, list);
             }
 
@@ -412,7 +413,7 @@ end
             return false;
         }
 
-        public void LuaUnsubscribeTip(string category, TipSubscribeDelegate callback)
+        public void LuaUnsubscribeTip(string category, LuaFunction callback)
         {
             if (!allTipCallbacks.TryGetValue(category, out var list))
             {
@@ -430,7 +431,7 @@ end
         {
             var tipNode = treeRoot.QueryNode("Tip");
             var tipPath = IndexPathName(tipId);
-            var tipData = tipNode.QueryNode(tipPath) as xLuaTreeNode;
+            var tipData = tipNode?.QueryNode(tipPath) as xLuaTreeNode;
 
             if (!allTipCallbacks.TryGetValue(category, out var list))
             {
@@ -443,7 +444,7 @@ end
             foreach (var cb in executingTipCallbacks)
             {
                 var done = true;
-                cb(tipId, tipData.luaTable, ref done);
+                cb.Cast<TipSubscribeDelegate>()(tipId, tipData?.luaTable, ref done);
                 if (done)
                 {
                     TipManager.NotifyTipDone(tipId);
@@ -509,28 +510,29 @@ end
             }
         }
 
-        public bool LuaUnsubscribe(string path, Action<bool, string> onChange)
+        // Keyed by the Lua function, not by a delegate: each call from Lua brings a new delegate.
+        public bool LuaUnsubscribe(string path, LuaFunction onChange)
         {
-            if(!allSubNode.TryGetValue(onChange, out var node))
+            if(!allSubNode.TryGetValue((path, onChange), out var node))
             {
                 return false;
             }
 
             node.Release();
-            allSubNode.Remove(onChange);
+            allSubNode.Remove((path, onChange));
             return true;
         }
 
-        public void LuaSubscribeChild(string path, Action<bool, string> onChange)
+        public void LuaSubscribeChild(string path, LuaFunction onChange)
         {
-            var node = LuaSubNode.Obtain(path, onChange, true);
-            allSubNode.Add(onChange, node);
+            var node = LuaSubNode.Obtain(path, onChange.Cast<Action<bool, string>>(), true);
+            allSubNode.Add((path, onChange), node);
         }
 
-        public void LuaSubscribe(string path, Action<bool, string> onChange)
+        public void LuaSubscribe(string path, LuaFunction onChange)
         {
-            var node = LuaSubNode.Obtain(path, onChange);
-            allSubNode.Add(onChange, node);
+            var node = LuaSubNode.Obtain(path, onChange.Cast<Action<bool, string>>());
+            allSubNode.Add((path, onChange), node);
         }
 
         class xLuaNodeData<T> : TreeNode.NodeData<T>, IxLuaNodeData
@@ -696,6 +698,7 @@ end
         [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.AfterAssembliesLoaded)]
         static void Init()
         {
+            Integrate();
             Singleton<xLuaManager>.Instance.SetGlobal("GameServer", OnlineServer.Game);
             LuaOnlineServer.BindLua("GameServer", OnlineServer.Game);
             OnlineServer.Game.RegisterMessageType<RunLua>();

@@ -28,9 +28,16 @@ namespace Bloom.QuavoTra.Common
             Instance.DoScript(__OnSubsystemRegistrationScript__, "xluamanager.subsystem_registration");
         }
         
+        // The raw wraps must be queued with LuaEnv before the shared env is made.
+        static xLuaManager()
+        {
+            RuntimeHelpers.RunClassConstructor(typeof(Bloom.QuavoTra.Gameplay.LuaOnlineServer.XLuaIniterRegister).TypeHandle);
+        }
+
         public xLuaManager()
         {
             SharedEnv = new LuaEnv();
+            ThreadManager.Instance.RegisterUpdateOnMain(Tick);
             // Must run first. It copies package.loaded as it stands now, and that copy marks which
             // modules count as built-in and survive the reset.
             SharedEnv.DoString(__OnSharedEnvCreatedScript__, "xluamanager.created");
@@ -47,6 +54,20 @@ namespace Bloom.QuavoTra.Common
                 // looks up BindingData live on each access and sends every other key to _G.
                 BindContextCreator = SharedEnv.LoadString<Func<Func<GameObject, LuaFunction>>>(__BindContextCreatorScript__, SourceCode.__FILE_NAME__(), __xtable).Invoke();
             }
+        }
+
+        private DateTime lastTickTime = DateTime.Now;
+
+        /// <summary>
+        /// Once a second, releases the Lua references of LuaTable/LuaFunction handles that were
+        /// finalized without Dispose.
+        /// </summary>
+        private void Tick()
+        {
+            if ((DateTime.Now - lastTickTime).TotalSeconds < 1)
+                return;
+            lastTickTime = DateTime.Now;
+            SharedEnv.Tick();
         }
 
         public void DoScript(string chunk, string filePath, Action<LuaTable> callback = null, object context = null)

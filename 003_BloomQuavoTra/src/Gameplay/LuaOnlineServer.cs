@@ -86,7 +86,7 @@ return module
                             LuaDLL.lua_pushnil(L);
                             while (LuaDLL.lua_next(L, index) != 0)
                             {
-                                if (!LuaDLL.lua_isinteger(L, -2) && LuaDLL.lua_isstring(L, -2))
+                                if (LuaDLL.lua_type(L, -2) == LuaTypes.LUA_TSTRING)
                                     mapCounter++;
                                 LuaDLL.lua_pop(L, 1);
                             }
@@ -97,7 +97,7 @@ return module
                                 LuaDLL.lua_pushnil(L);
                                 while (LuaDLL.lua_next(L, index) != 0)
                                 {
-                                    if (!LuaDLL.lua_isinteger(L, -2) && LuaDLL.lua_isstring(L, -2))
+                                    if (LuaDLL.lua_type(L, -2) == LuaTypes.LUA_TSTRING)
                                     {
                                         writer.Write(LuaDLL.lua_tostring(L, -2));
                                         Serialize(ref writer, L, LuaDLL.lua_gettop(L));
@@ -120,8 +120,7 @@ return module
                             break;
                         default:
                             var type = LuaDLL.lua_type(L, index);
-                            LuaDLL.luaL_error(L, $"invalid message parameter type:{type}");
-                            break;
+                            throw new ArgumentException($"invalid message parameter type:{type}");
                     }
                 }
 
@@ -153,7 +152,10 @@ return module
                     string name = null;
                     if (LuaDLL.lua_type(L, 2) == LuaTypes.LUA_TSTRING)
                         name = LuaDLL.lua_tostring(L, 2);
-                    lua.server.SendCommand<LuaCommand>(new LuaCommand(name, L));
+                    var command = new LuaCommand(name, L);
+                    // A bad argument throws here, before any of the frame is written.
+                    MessagePackSerializer.Serialize(new ArrayBufferWriter<byte>(), command);
+                    lua.server.SendCommand<LuaCommand>(command);
                     return 0;
                 }
             }
@@ -162,6 +164,35 @@ return module
                 return LuaDLL.luaL_error(L, "c# exception:" + e0);
             }
             return LuaDLL.luaL_error(L, "invalid arguments to Bloom.QuavoTra.Gameplay.LuaOnlineServer.SendCommand!");
+        }
+
+        [MonoPInvokeCallback(typeof(XLua.LuaDLL.lua_CSFunction))]
+        private static int _m_SendRequest(IntPtr L)
+        {
+            try
+            {
+                var translator = ObjectTranslatorPool.Instance.Find(L);
+                var lua = (LuaOnlineServer)translator.FastGetCSObj(L, 1);
+                if (LuaDLL.lua_gettop(L) >= 5)
+                {
+                    string name = null;
+                    if (LuaDLL.lua_type(L, 2) == LuaTypes.LUA_TSTRING)
+                        name = LuaDLL.lua_tostring(L, 2);
+                    var success = (Action<object>)translator.GetObject(L, 4, typeof(Action<object>));
+                    var timeout = (Action)translator.GetObject(L, 5, typeof(Action));
+                    // The arguments table at 3 is the whole request.
+                    LuaDLL.lua_settop(L, 3);
+                    var command = new LuaCommand(name, L);
+                    MessagePackSerializer.Serialize(new ArrayBufferWriter<byte>(), command);
+                    lua.server.SendRequest<LuaCommand, object>(command, success, timeout);
+                    return 0;
+                }
+            }
+            catch (Exception e0)
+            {
+                return LuaDLL.luaL_error(L, "c# exception:" + e0);
+            }
+            return LuaDLL.luaL_error(L, "invalid arguments to Bloom.QuavoTra.Gameplay.LuaOnlineServer.SendRequest!");
         }
 
         private static System.Action<IBufferWriter<byte>, LuaCommand> CommandSerializer;
@@ -176,6 +207,7 @@ return module
 
             Utils.BeginObjectRegister(type, L, translator, 0, 2, 0, 0);
             Utils.RegisterFunc(L, -3, "SendCommand", _m_SendCommand);
+            Utils.RegisterFunc(L, -3, "SendRequest", _m_SendRequest);
             Utils.EndObjectRegister(type, L, translator, null, null, null, null, null);
         }
 

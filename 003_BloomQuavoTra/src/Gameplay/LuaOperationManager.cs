@@ -11,7 +11,7 @@ namespace Bloom.QuavoTra.Gameplay
         public void LoadLuaOperation(string filePath, string name1, byte[] chunk)
         {
             Log.Info("OperationManager.Lua", "Load lua operation {0}", name1);
-            xLuaManager.Instance.DoScript(chunk, filePath, table => table.ForEach<string, LuaFunction>((name, func) => xLuaManager.Instance.SetGlobal(name, func)), null);
+            xLuaManager.Instance.DoScript(chunk, filePath, table => table.ForEach<string, LuaFunction>((name, func) => { if (func != null) xLuaManager.Instance.SetGlobal(name, func); }), null);
         }
     }
 }

@@ -168,11 +168,11 @@ end
       {
         asyncLuaUpdate();
       }
-      catch (System.Exception e)
+      catch (System.Exception)
       {
         // Clears the flag before rethrowing so a failed start does not block every later frame.
         updateIsRunning = false;
-        throw e;
+        throw;
       }
     }
     bool updateIsRunning = false;

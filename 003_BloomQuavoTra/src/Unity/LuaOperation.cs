@@ -58,11 +58,11 @@ namespace Bloom.QuavoTra.Unity
       base.OnDisable();
       if (scriptEnv == null) return;
 
-      // Clears script state on disable but keeps gameObject, which the environment needs on the
-      // next run.
+      // Clears script state on disable but keeps gameObject and the injections, which the
+      // environment needs on the next run.
       foreach (var key in scriptEnv.GetKeys<string>())
       {
-        if (key == "gameObject") continue;
+        if (key == "gameObject" || Array.Exists(injections, i => i.name == key)) continue;
         scriptEnv.Delete(key);
       }
     }
@@ -101,6 +101,7 @@ namespace Bloom.QuavoTra.Unity
     /// </summary>
     private void InternalUpdateValue<T>(T value)
     {
+      if (scriptEnv == null) return;
       scriptEnv.Set<string, T>("value", value);
         try
         {

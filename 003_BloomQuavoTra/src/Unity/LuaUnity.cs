@@ -20,7 +20,7 @@ namespace Bloom.QuavoTra.Unity
   /// </summary>
   public class LuaUnity
   {
-    [RuntimeInitializeOnLoadMethod]
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
     static void Init()
     {
       xLuaManager.Instance.SetGlobal("UIManager", SingletonComponent<UIManager>.Instance);

@@ -42,6 +42,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 				return;
 			}
 
+			if (lastSprite != null) { Addressables.Release(lastSprite); }
 			MyComponent.sprite = sprite;
 			lastSprite = sprite;
 		}

@@ -92,7 +92,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 				if (parent == transform.parent)
 				{
 					// Sibling clones are placed after this object: index 0 goes right after it.
-					item.transform.SetSiblingIndex(parent.GetSiblingIndex() + index + 1);
+					item.transform.SetSiblingIndex(transform.GetSiblingIndex() + index + 1);
 				}
 				else
 				{

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Bloom.QuavoTra.Common;
 using UnityEngine;
 
 namespace Bloom.QuavoTra.Unity.DataBinding.UI
@@ -42,6 +43,58 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 		{
 			base.Awake();
 			listItem = GetComponent<ListItem>();
+		}
+
+		/// <summary>
+		/// DBase publishes no value for a list node, only its children: each child key is passed on
+		/// as present (true) or gone (null).
+		/// </summary>
+		public override void StartBinding()
+		{
+			base.StartBinding();
+			if (!IsBinding)
+			{
+				return;
+			}
+
+			using var path = BindingHelper.Instance.GetBindingPath(gameObject, PathDatum.Datum[0].Array);
+			DBase.Instance.SubscribeChild(path.Span, OnChildChanged);
+		}
+
+		/// <summary>
+		/// Drops every key, and with it every item, so that a restart builds them again.
+		/// </summary>
+		public override void StopBinding()
+		{
+			if (IsBinding)
+			{
+				using var path = BindingHelper.Instance.GetBindingPath(gameObject, PathDatum.Datum[0].Array);
+				DBase.Instance.UnsubscribeChild(path.Span, OnChildChanged);
+			}
+
+			foreach (var sub in ridSubscribers.Values)
+			{
+				sub.Unsubscribe();
+				sub.Retain();
+			}
+
+			foreach (var item in ridItems.Values)
+			{
+				if (item.activeSelf)
+				{
+					listItem.RecycleItem(item);
+				}
+			}
+
+			ridSubscribers.Clear();
+			allRids.Clear();
+			ridItems.Clear();
+			base.StopBinding();
+		}
+
+		private void OnChildChanged(string key, bool exists)
+		{
+			UpdateValue(new KeyValuePair<string, object>(key, exists ? true : null));
 		}
 		public void UpdateValue(KeyValuePair<string, object> kvp)
 		{

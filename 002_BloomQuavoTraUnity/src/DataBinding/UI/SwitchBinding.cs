@@ -15,6 +15,15 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 			base.Awake();
 		}
 
+		public override void OnSubscribeChanged(IDBaseSubscriber subscriber)
+		{
+			base.OnSubscribeChanged(subscriber);
+			if (this.subscriber.ValueExist || UseDefaultValue)
+			{
+				UpdateComponent(this.subscriber.ValueExist ? this.subscriber.Value : DefaultValue);
+			}
+		}
+
 		/// <summary>
 		/// Fires exactly one of the two events per update.
 		/// </summary>

@@ -248,6 +248,9 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
 
         private void TryFireOpen(string pageName, string panelName, bool value)
         {
+            // Hooks are registered under the requested page name, which SetPageName may map to
+            // this page.
+            foreach (var pair in overridePageNames) if (pair.Value == pageName) pageName = pair.Key;
             if (!openActions.TryGetValue(pageName, out var panels))
             {
                 return;
