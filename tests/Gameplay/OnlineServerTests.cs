@@ -84,6 +84,7 @@ namespace Bloom.QuavoTra.Tests
         [Fact]
         public void TimeMessageWaitsForItsFrameAndRunsOnce()
         {
+            Frames.DropSyncTimeHandler();
             using var peer = GameLink.Connect();
             int runs = 0;
             Action<string, int> onTip = (c, id) => { runs++; TipManager.NotifyTipDone(id); };

@@ -41,6 +41,16 @@ namespace Bloom.QuavoTra.Tests
         }
 
         public static void Run(int ms) => Pump(() => false, ms);
+
+        /// <summary>
+        /// Takes 002's per-frame time handler off ThreadManager: once any sync_time has run after
+        /// UIManager.Init, it moves OnlineServer.Game's time each frame until quitting.
+        /// </summary>
+        public static void DropSyncTimeHandler()
+        {
+            var handler = typeof(Bloom.QuavoTra.Unity.SyncServerTime).GetMethod("ProcessTimeMessage", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            ThreadManager.Instance.UnregisterUpdateFromMain((Action)Delegate.CreateDelegate(typeof(Action), handler));
+        }
     }
 
     /// <summary>The server end of a loopback link: frames in and out, received bodies queued.</summary>

@@ -219,8 +219,7 @@ namespace Tests.UI
             {
                 TipManager.UnsubscribeTip("timed", onTip);
                 // The handler stays until quitting; other tests pump ThreadManager too.
-                var handler = typeof(Bloom.QuavoTra.Unity.SyncServerTime).GetMethod("ProcessTimeMessage", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-                ThreadManager.Instance.UnregisterUpdateFromMain((Action)Delegate.CreateDelegate(typeof(Action), handler));
+                Bloom.QuavoTra.Tests.Frames.DropSyncTimeHandler();
             }
         }
     }

@@ -31,17 +31,7 @@ namespace Tests.UI
         }
 
         /// <summary>Sets a serialized field, private ones too, as a scene file would.</summary>
-        protected static void Set(object target, string field, object value)
-        {
-            for (var t = target.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f == null) continue;
-                f.SetValue(target, value);
-                return;
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
-        }
+        protected static void Set(object target, string field, object value) => Tests.Binding.BindingTest.SetField(target, field, value);
 
         protected static GameObject Make(string name, Transform parent = null, params Type[] components)
         {
