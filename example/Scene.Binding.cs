@@ -71,21 +71,4 @@ public static partial class Scene
             pathNodes.Add(node);
         }
     }
-
-    // Sets a serialized field as the scene file would, private ones too.
-    static void Serialized(object target, string name, object value)
-    {
-        for (var t = target.GetType(); t != null; t = t.BaseType)
-        {
-            if (Field(t, name) is FieldInfo f)
-            {
-                f.SetValue(target, value);
-                return;
-            }
-        }
-        throw new MissingFieldException(target.GetType().Name, name);
-    }
-
-    static FieldInfo Field(Type type, string name) =>
-        type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
 }

@@ -1,7 +1,6 @@
 // The Lua part of the example scene, made in code as a scene file would set it: a LuaBehaviour whose
 // script (a LuaAsset) logs through Log and writes a Text when the bound player name reaches it, and
 // a Lua converter that turns the bound player gold into the string that a Text shows.
-using System.Reflection;
 using Bloom.QuavoTra.Unity;
 using Bloom.QuavoTra.Unity.DataBinding;
 using Bloom.QuavoTra.Unity.DataBinding.UI;
@@ -38,8 +37,8 @@ end
         var gold = new GameObject("LuaGold", typeof(Text));
         gold.transform.SetParent(canvas.transform, false);
         var converter = gold.AddComponent<LuaBindingInt2String>();
-        LuaSet(converter, "luaScript", new LuaValueConverter { code = "return 'Lua gold: ' .. value .. (last_value and (' (was ' .. last_value .. ')') or '')" });
-        LuaSet(converter, "Targets", new IBindingTargetData[] { new TextStringTarget { GameObject = gold } });
+        Serialized(converter, "luaScript", new LuaValueConverter { code = "return 'Lua gold: ' .. value .. (last_value and (' (was ' .. last_value .. ')') or '')" });
+        Serialized(converter, "Targets", new IBindingTargetData[] { new TextStringTarget { GameObject = gold } });
         LuaBind<IntValueBinding>(gold, "player.gold", new BindingTargetComponent { Component = converter });
     }
 
@@ -47,21 +46,7 @@ end
     static void LuaBind<T>(GameObject go, string path, IBindingTargetData target) where T : Component
     {
         var binding = go.AddComponent<T>();
-        LuaSet(binding, "PathDatum", new DBasePathDatum { Datum = new[] { new DBasePathData { RawString = path, Array = path.Split('.') } } });
-        LuaSet(binding, "Targets", new[] { target });
-    }
-
-    // Sets a serialized field declared on the component's type or one of its bases.
-    static void LuaSet(object target, string field, object value)
-    {
-        for (var t = target.GetType(); t != null; t = t.BaseType)
-        {
-            var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            if (f != null)
-            {
-                f.SetValue(target, value);
-                return;
-            }
-        }
+        Serialized(binding, "PathDatum", new DBasePathDatum { Datum = new[] { new DBasePathData { RawString = path, Array = path.Split('.') } } });
+        Serialized(binding, "Targets", new[] { target });
     }
 }

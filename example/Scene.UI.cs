@@ -2,7 +2,6 @@
 // page prefab in the Addressables catalog (labels "page" and "ui") that the server's open_page opens
 // under the Canvas, and a TipAgent for each show_tip_code category that the server sends, whose tip
 // shows the tip's "text" through a binding under the tip's own context.
-using System.Reflection;
 using Bloom.QuavoTra.Unity;
 using Bloom.QuavoTra.Unity.DataBinding;
 using Bloom.QuavoTra.Unity.DataBinding.UI;
@@ -44,23 +43,12 @@ public static partial class Scene
             template.AddComponent<TipExit>();
             var text = new GameObject("Text", typeof(RectTransform), typeof(Text));
             text.transform.SetParent(template.transform, false);
-            SetUIField(text.AddComponent<StringTextBinding>(), "PathDatum",
+            Serialized(text.AddComponent<StringTextBinding>(), "PathDatum",
                 new DBasePathDatum { Datum = new[] { new DBasePathData { RawString = "text", Array = new[] { "text" } } } });
             var agent = agentObject.AddComponent<TipAgent>();
             agent.Category = category;
             agent.Mode = TipAgent.RunMode.Queued;
             agent.ContentTemplate = template;
-        }
-    }
-
-    static void SetUIField(object target, string name, object value)
-    {
-        for (var t = target.GetType(); t != null; t = t.BaseType)
-        {
-            var f = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            if (f == null) continue;
-            f.SetValue(target, value);
-            return;
         }
     }
 }
