@@ -78,9 +78,15 @@ namespace Bloom.QuavoTra.Tests
         [Fact]
         public void GameServerCommandFromLuaReachesTheServer()
         {
-            peer = GameLink.Connect();
+            using var server = new GameServerProcess("");
+            OnlineServer.Game.Host = "127.0.0.1";
+            OnlineServer.Game.Port = server.Port;
+            OnlineServer.Game.Connect();
+            Assert.True(Frames.Pump(() => OnlineServer.Game.Connected));
             LuaCore.Run<object>("GameServer.command('buy', 3, 'sword', {count = 2})");
-            Assert.Equal("[\"buy\",[3,\"sword\",{\"count\":2}]]", Peer.Json(peer.Next()));
+            string printed = null;
+            Assert.True(Frames.Pump(() => server.Printed.TryDequeue(out printed)));
+            Assert.Equal("[\"buy\",[3,\"sword\",{\"count\":2}]]", printed);
         }
 
         sealed class Scene : global::Tests.Binding.BindingTest
