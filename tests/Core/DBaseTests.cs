@@ -121,6 +121,13 @@ namespace Tests.Core
             db.UnsubscribeChild(P("a"), onChild);
             Set("a.b", 7);
             Assert.Empty(log);
+
+            // A float reader of an int gets nothing at subscribe time, and no value on update.
+            Action<float, bool> onFill = (v, e) => log.Add("f" + v + e);
+            Set("bar.fill", 1);
+            db.SubscribeData(P("bar.fill"), onFill);
+            Set("bar.fill", 2);
+            Assert.Equal(new[] { "f0False" }, log);
         }
 
         [Fact]

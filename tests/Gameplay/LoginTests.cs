@@ -66,7 +66,7 @@ namespace Bloom.QuavoTra.Tests
             var login = Auth(peer, "tok", out _);
             peer.Reply(login.cookie, login.cmd, "[false,\"banned\",null]");
             Assert.True(Frames.Pump(() => tips.Count == 1));
-            Assert.True(DBase.Instance.Query<object>(new[] { "Tip", tips[0].ToString(), "Reason" }, out var reason));
+            Assert.True(DBase.Instance.Query<string>(new[] { "Tip", tips[0].ToString(), "Reason" }, out var reason));
             Assert.Equal(("banned", 0), (reason, counts().Item1));
             TipManager.UnsubscribeTip("login_failed", onTip);
             TipManager.NotifyTipDone(tips[0]);

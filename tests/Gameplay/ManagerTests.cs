@@ -27,7 +27,7 @@ namespace Bloom.QuavoTra.Tests
             held.Add(mine[0]);
             TipManager.Process(Peer.Msg("[\"tt_other\",{\"text\":\"srv\"}]"));
             var other = Enumerable.Range(0, 1024).First(i => DBase.Instance.Query<string>(new[] { "Tip", i.ToString(), "_code_" }, out var c) && c == "tt_other");
-            Assert.True(DBase.Instance.Query<object>(new[] { "Tip", mine[0].ToString(), "text" }, out var text));
+            Assert.True(DBase.Instance.Query<string>(new[] { "Tip", mine[0].ToString(), "text" }, out var text));
             Assert.True(DBase.Instance.Query<string>(new[] { "Tip", other.ToString(), "text" }, out var srv));
             Assert.Equal(("hello", "srv", 1), (text, srv, mine.Count));
             Assert.Equal(new[] { "tt_cat", "tt_other" }, all);
@@ -35,7 +35,7 @@ namespace Bloom.QuavoTra.Tests
             TipManager.NotifyTipDone(other);
             Assert.False(DBase.Instance.Query<string>(new[] { "Tip", other.ToString(), "text" }, out _));
             TipManager.NotifyTipDone(mine[0]);
-            Assert.True(DBase.Instance.Query<object>(new[] { "Tip", mine[0].ToString(), "text" }, out _));
+            Assert.True(DBase.Instance.Query<string>(new[] { "Tip", mine[0].ToString(), "text" }, out _));
             TipManager.New("tt_cat");
             Assert.Equal(other, mine[1]);
 

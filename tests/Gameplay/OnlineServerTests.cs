@@ -107,22 +107,25 @@ namespace Bloom.QuavoTra.Tests
         public void RepliesAreMatchedByCookie()
         {
             using var peer = GameLink.Connect();
-            int a = -1, b = -1, bad = -1, timeouts = 0;
+            int a = -1, b = -1, bad = -1, timeouts = 0, texts = 0;
             bool nil = false;
+            string text = "unset";
             Action timeout = () => timeouts++;
             Game.SendRequest<Echo, int>(new Echo { N = 1 }, v => a = v, timeout);
             Game.SendRequest<Echo, int>(new Echo { N = 2 }, v => b = v, timeout);
             Game.SendRequest<Echo, int>(new Echo { N = 3 }, v => nil = true, timeout);
             Game.SendRequest<Echo, int>(new Echo { N = 4 }, v => bad = v, timeout);
-            var r = new[] { peer.NextRequest(), peer.NextRequest(), peer.NextRequest(), peer.NextRequest() };
+            Game.SendRequest<Echo, string>(new Echo { N = 5 }, v => { texts++; text = v; }, timeout);
+            var r = new[] { peer.NextRequest(), peer.NextRequest(), peer.NextRequest(), peer.NextRequest(), peer.NextRequest() };
             Assert.Equal("rt_echo", r[0].cmd);
             Assert.Equal(2, Convert.ToInt32(((object[])r[1].command)[0]));
             peer.Reply(r[1].cookie, "rt_echo", "20");
             peer.Reply(r[0].cookie, "rt_echo", "10");
             peer.Reply(r[2].cookie, "rt_echo", "null");
             peer.Reply(r[3].cookie, "rt_echo", "\"x\"");
-            Assert.True(Frames.Pump(() => bad == 0));
-            Assert.Equal((10, 20, false, 0), (a, b, nil, timeouts));
+            peer.Reply(r[4].cookie, "rt_echo", "42");
+            Assert.True(Frames.Pump(() => bad == 0 && texts == 1));
+            Assert.Equal((10, 20, false, 0, null), (a, b, nil, timeouts, text));
             GameLink.Disconnect();
         }
 

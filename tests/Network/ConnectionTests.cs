@@ -91,7 +91,13 @@ namespace Bloom.QuavoTra.Tests
             c.Send(Peer.Msg("[\"up\",2]"));
             Assert.Equal("[\"up\",2]", Peer.Json(peer.Next()));
             Assert.Single(c.Errors);
+            // A frame received before Close is not delivered after it, and no frame reads on.
+            peer.Send("\"late\"");
+            System.Threading.Thread.Sleep(50);
+            frames = c.PostFrames;
             c.C.Close();
+            Frames.Run(30);
+            Assert.Equal((2, frames), (c.Got.Count, c.PostFrames));
         }
 
         [Fact]
@@ -132,6 +138,12 @@ namespace Bloom.QuavoTra.Tests
             var body = Enumerable.Range(0, 20000).Select(i => (byte)i).ToArray();
             c.Send(body);
             Assert.Equal(body, peer.Next());
+            // A body that outgrows the span reserved before serializing moves the buffer.
+            var text = new string('q', 100000);
+            c.C.Send(text, (w, d) => MessagePack.MessagePackSerializer.Serialize(w, d));
+            c.Send(Peer.Msg("[\"up\",1]"));
+            Assert.Equal(text, MessagePack.MessagePackSerializer.Deserialize<string>(peer.Next()));
+            Assert.Equal("[\"up\",1]", Peer.Json(peer.Next()));
             c.C.Close();
         }
 

@@ -2346,8 +2346,7 @@ namespace Bloom.QuavoTra.Common
                 var success = false;
                 if (exist == DataExistence.Created || exist == DataExistence.Updated)
                 {
-                    node.GetData(out value);
-                    success = true;
+                    success = node.GetData(out value);
                 }
                 Publish(value, success);
             }

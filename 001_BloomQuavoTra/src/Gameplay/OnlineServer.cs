@@ -126,7 +126,6 @@ namespace Bloom.QuavoTra.Gameplay
                             Log.Exception(e);
                             Log.Error("Reply msg {0} doesn't contain an valid value.", cmd);
                             // Success is still called, with default(T), after a bad payload.
-                            reader.Skip();
                             Success(default);
                         }
                     }

@@ -82,7 +82,17 @@ namespace Bloom.QuavoTra.Gameplay
                 if (args[i] is string key && args[i + 1] != null)
                 {
                     TipPathArr[2] = key;
-                    DBase.Instance.Set<object>(TipPathArr, args[i + 1]);
+                    // Each value is stored under its own type, as a server tip's values are.
+                    switch (args[i + 1])
+                    {
+                        case string value: DBase.Instance.Set<string>(TipPathArr, value); break;
+                        case int value: DBase.Instance.Set<int>(TipPathArr, value); break;
+                        case long value: DBase.Instance.Set<long>(TipPathArr, value); break;
+                        case float value: DBase.Instance.Set<float>(TipPathArr, value); break;
+                        case double value: DBase.Instance.Set<double>(TipPathArr, value); break;
+                        case bool value: DBase.Instance.Set<bool>(TipPathArr, value); break;
+                        default: DBase.Instance.Set<object>(TipPathArr, args[i + 1]); break;
+                    }
                 }
             }
 

@@ -136,6 +136,14 @@ namespace Bloom.QuavoTra.Network
                 return GetMemory(sizeHint).Span;
             }
 
+            /// <summary>
+            /// The pending bytes at offset from the read position, in one run.
+            /// </summary>
+            public Span<byte> Peek(Int32 offset, Int32 count)
+            {
+                return new Span<byte>(data, (pr + offset) % data.Length, count);
+            }
+
             public Int32 TransferTo(Span<byte> span)
             {
                 var count = Available;
@@ -373,6 +381,7 @@ namespace Bloom.QuavoTra.Network
             // state and live socket.
             OnClose.SafeInvoke(reason);
             state = ConnectionState.None;
+            StopRecvMessage();
             Dispose();
         }
 
@@ -384,8 +393,9 @@ namespace Bloom.QuavoTra.Network
 
             lock (sendCache)
             {
-                // Reserves a full 256k contiguous span so the header stays writable after
-                // serialize appends; frame plus body must fit in one run.
+                // Reserves a full 256k contiguous span for the header and body; serialize may
+                // still move the buffer, so the header is found again by its offset.
+                var head = sendCache.Available;
                 var dataMem = sendCache.GetSpan(MAX_MESSAGE_SIZE);
                 EndianBitConverter.BigEndian.ConvertToBytes(dataMem, MAGIC_HEADER);
                 // Timestamp is always sent as 0.
@@ -397,8 +407,8 @@ namespace Bloom.QuavoTra.Network
                 serialize.Invoke(sendCache, data);
 
                 // Body length is how much Available grew while serialize ran; it is written into
-                // the header slot reserved above.
-                EndianBitConverter.BigEndian.ConvertToBytes(dataMem.Slice(6), (sendCache.Available - lastLen));
+                // the header at its current place.
+                EndianBitConverter.BigEndian.ConvertToBytes(sendCache.Peek(head + 6, 4), (sendCache.Available - lastLen));
             }
 
             StartSend();
@@ -544,6 +554,7 @@ namespace Bloom.QuavoTra.Network
             // A failure tears everything down and rebuilds it, so the connection object can
             // reconnect. As in Close, the state goes first, so a waiting send thread stops.
             state = ConnectionState.None;
+            StopRecvMessage();
             Dispose();
             Init();
 
