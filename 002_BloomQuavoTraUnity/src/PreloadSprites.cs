@@ -14,9 +14,9 @@ namespace Bloom.QuavoTra.Unity
         protected async void OnEnable()
         {
             loadedAssets = await Addressables.LoadAssetsAsync<Sprite>(AssetNames);
-            // If the component was disabled before loading finished, OnDisable saw no assets, so
-            // they are released here.
-            if (!enabled)
+            // If the component or its GameObject was disabled before loading finished, OnDisable
+            // saw no assets, so they are released here.
+            if (!isActiveAndEnabled)
                 Addressables.Release(loadedAssets);
         }
 

@@ -28,7 +28,8 @@ namespace Tests.Binding
         {
             BindingContext first = null, slot = null, gold = null;
             GameObject second = null;
-            Text name = null, goldText = null;
+            Text name = null, goldText = null, owner = null;
+            Put("player.name", "Marlow");
             Scene(() =>
             {
                 var player = Go("player");
@@ -38,11 +39,12 @@ namespace Tests.Binding
                 first = Context(Go("first"), 0, "player", "heroes", 0);
                 second = Go("second");
                 Context(second, 0, "player", "heroes", 1);
+                owner = Bind<StringTextBinding>(Go("owner", second, typeof(Text)), "!.Current.player.name", null).GetComponent<Text>();
                 slot = Context(Go("slot", first.gameObject), 1);
                 name = NameText(slot.gameObject);
             });
             Assert.Equal(("player.gold", "player.heroes.0"), (Path(gold), Path(slot)));
-            Assert.Equal(("100", "Aria"), (goldText.text, name.text));
+            Assert.Equal(("100", "Aria", "Marlow"), (goldText.text, name.text, owner.text));
             slot.transform.SetParent(second.transform, false);
             Assert.Equal(("player.heroes.1", "Bram"), (Path(slot), name.text));
             Put("player.heroes.1.name", "Bo");

@@ -92,6 +92,14 @@ namespace Tests.Binding
             Assert.Equal(4, list.transform.childCount);
             list.SetActive(true);
             Assert.Equal(("Dan Eve", 4), (Shown(list), list.transform.childCount));
+
+            // A reversed list shows its clones in the new order.
+            Hero(0, "h6", "Fenn");
+            Hero(1, "h7", "Lark");
+            Hero(2, "h8", "Pike");
+            Hero(0, "h8", "Pike");
+            Hero(2, "h6", "Fenn");
+            Assert.Equal(("Pike Lark Fenn", "hero_h8 hero_h7 hero_h6"), (Shown(list), string.Join(" ", Children(list).Where(t => t.gameObject.activeSelf).Select(t => t.name))));
             Assert.Empty(exceptions);
         }
 
@@ -108,9 +116,11 @@ namespace Tests.Binding
                 Go("t", list.gameObject);
                 Go("b", row);
             });
-            list.InstantiateItem(0, "x");
+            var x = list.InstantiateItem(0, "x");
             list.InstantiateItem(1, "y");
             Assert.Equal("a list t_x t_y b", string.Join(" ", Children(row).Select(t => t.name)));
+            list.UpdateItemIndex(x, 1, "x");
+            Assert.Equal("a list t_y t_x b", string.Join(" ", Children(row).Select(t => t.name)));
         }
     }
 }

@@ -214,6 +214,12 @@ namespace Tests.Binding
             added.SetActive(true);
             Assert.Equal("100", player.transform.Find("gold").GetComponent<Text>().text);
             Assert.Equal("100", added.GetComponent<Text>().text);
+            // A two-source binding added at runtime binds both sources to the context.
+            var bar = Go("bar", player.transform.Find("gold").gameObject, typeof(Slider));
+            bar.AddComponent<SliderBinding>();
+            Assert.Equal(1f, bar.GetComponent<Slider>().value);
+            Object.Destroy(bar);
+            Player.Frame();
             Assert.Empty(exceptions);
         }
 

@@ -166,6 +166,7 @@ result = table.concat({ Dbase.m.v, Dbase.m.n, Dbase.m.w.t, Dbase.ln.n, tostring(
 _G.log = ''
 function _G.on_s(exist, key) _G.log = _G.log .. tostring(exist) .. (key or '') .. ';' end
 X:LuaSubscribe('s.v', on_s)
+X:LuaSubscribe('s.v', on_s)
 X:LuaSubscribeChild('s', on_s)");
             db.Set(P("s.v"), 1);
             Assert.Equal("truetrue", LuaCore.Run<string>(X + "result = tostring(X:LuaUnsubscribe('s.v', on_s)) .. tostring(X:LuaUnsubscribe('s', on_s))"));
@@ -179,13 +180,15 @@ X:LuaSubscribeChild('s', on_s)");
             LuaCore.Run<object>(X + @"
 _G.tips = ''
 function _G.on_tip(id, t) _G.tips = _G.tips .. tostring(t and t.text) .. ';' return true end
+function _G.on_tip2(id, t) _G.tips = _G.tips .. '2' .. tostring(t and t.text) .. ';' return true end
 X:LuaSubscribeTip('full', on_tip)
+X:LuaSubscribeTip('full', on_tip2)
 X:LuaSubscribeTip('bare', on_tip)");
             TipManager.Process(Peer.Msg("[\"full\",{\"text\":\"hi\"}]"));
             TipManager.Process(Peer.Msg("[\"bare\"]"));
-            LuaCore.Run<object>(X + "X:LuaUnsubscribeTip('full', on_tip)");
+            LuaCore.Run<object>(X + "X:LuaUnsubscribeTip('full', on_tip) X:LuaUnsubscribeTip('full', on_tip2)");
             TipManager.Process(Peer.Msg("[\"full\",{\"text\":\"again\"}]"));
-            Assert.Equal("hi;nil;", LuaCore.Global<string>("tips"));
+            Assert.Equal("hi;2hi;nil;", LuaCore.Global<string>("tips"));
         }
 
         [Fact]

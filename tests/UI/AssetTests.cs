@@ -67,6 +67,11 @@ namespace Tests.UI
             Assert.Equal(1, Catalog.Catalog.LoadCount(sword));
             go.SetActive(false);
             Assert.Equal(0, Catalog.Catalog.LoadCount(sword));
+            // Deactivated while loading: released when the load ends.
+            go.SetActive(true);
+            go.SetActive(false);
+            Player.Frames(5);
+            Assert.Equal(0, Catalog.Catalog.LoadCount(sword));
         }
     }
 }

@@ -76,6 +76,17 @@ namespace Tests.UI
             Player.Frame(0.5f);
             Assert.Equal(6f, go.transform.localPosition.x, 3);
             Assert.Equal(100f, go.transform.localEulerAngles.z, 2);
+
+            // Matched while a second state plays: that state is sampled and plays on.
+            var leaper = Make("Leaper", root.transform);
+            var animator = leaper.AddComponent<Animator>();
+            animator.AddState("Idle", 1);
+            var leap = animator.AddState("Leap", 1);
+            leap.SetCurve("", typeof(Transform), "localPosition.x", new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 3)));
+            animator.Play("Leap");
+            leaper.AddComponent<SimpleMatchTarget>().SetMatchTarget(new Vector3(6, 0, 0), Vector3.zero);
+            Player.Frame(1f);
+            Assert.Equal(6f, leaper.transform.localPosition.x, 3);
         }
 
         [Fact]

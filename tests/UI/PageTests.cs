@@ -71,6 +71,8 @@ namespace Tests.UI
             Assert.True(Opened(canvas, "c").activeSelf);
             Assert.True(a.activeSelf);
             Assert.Equal(a.transform, canvas.transform.GetChild(canvas.transform.childCount - 1));
+            var openPages = typeof(UIManager).GetField("openPages", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(UIManager.Instance);
+            Assert.Equal(new[] { a.GetComponent<UIPage>() }, (List<UIPage>)openPages);
             Run(UIManager.Instance.Open("d"));
             Assert.Null(Opened(canvas, "d"));
         }

@@ -70,12 +70,12 @@ namespace Tests.UI
             var idName = DBase.Instance.GetIndexPathName(id);
             using (var path = tip.GetComponent<BindingContext>().GetFullPath())
                 Assert.Equal(new[] { "Tip", idName }, path.Span.ToArray());
-            Assert.True(DBase.Instance.Query<object>(new[] { "Tip", idName, "text" }, out var text));
+            Assert.True(DBase.Instance.Query<string>(new[] { "Tip", idName, "text" }, out var text));
             Assert.Equal("Gold +5", text);
             End(tip);
             Player.Frame();
             Assert.Empty(Shown(agent));
-            Assert.False(DBase.Instance.Query<object>(new[] { "Tip", idName, "text" }, out _));
+            Assert.False(DBase.Instance.Query<string>(new[] { "Tip", idName, "text" }, out _));
             TipManager.New("reward");
             Assert.Equal("Tip." + id, Assert.Single(Shown(agent)).name);
         }

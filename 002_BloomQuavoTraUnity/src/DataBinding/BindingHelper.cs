@@ -85,14 +85,15 @@ namespace Bloom.QuavoTra.Unity.DataBinding
                     {
                         var context = parent.gameObject.GetComponentInParent<BindingContext>(true);
                         if (context == null) break;
-                        if (GetContextCurrentPathDepth(context, value[2]) <= 0)
+                        var depth = GetContextCurrentPathDepth(context, value[2]);
+                        if (depth <= 0)
                         {
                             parent = context.transform.parent;
                             continue;
                         }
                         using var parent_path = context.GetFullPath();
-                        var span = parent_path.Span;
-                        // Drops "!", "Current" and the name, e.g. a 4-node parent path plus 5
+                        var span = parent_path.Span.Slice(0, depth);
+                        // Drops "!", "Current" and the name, e.g. a 4-node current path plus 5
                         // values gives 4 + 5 - 3 = 6.
                         var all_path = new DisposableArray<string>(span.Length + value.Length - 3);
                         for (int i = 0; i < span.Length; i++)

@@ -56,7 +56,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         protected override bool HasDefaultValue => UseDefaultValue;
 
         /// <summary>
-        /// The two subscribers use Datum slots 0 and 1, so PathDatum must hold at least two paths.
+        /// The two subscribers use Datum slots 0 and 1; Awake pads PathDatum to two paths.
         /// </summary>
         protected DBaseSubscriber<TS1> subscriber1 { get => (DBaseSubscriber<TS1>)subscribers[0]; set => subscribers[0] = value; }
         protected DBaseSubscriber<TS2> subscriber2 { get => (DBaseSubscriber<TS2>)subscribers[1]; set => subscribers[1] = value; }
@@ -64,6 +64,17 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         protected override void Awake()
         {
             base.Awake();
+            var datum = PathDatum.Datum ?? new DBasePathData[0];
+            if (datum.Length < 2)
+            {
+                // Unset paths bind the context's own node, as in the one-source Awake.
+                var length = datum.Length;
+                System.Array.Resize(ref datum, 2);
+                for (int i = length; i < 2; i++)
+                    datum[i] = new DBasePathData { RawString = "", Array = new string[0] };
+                PathDatum.Datum = datum;
+            }
+
             if (subscribers?.Length != PathDatum.Datum.Length) subscribers = new IDBaseSubscriber[PathDatum.Datum.Length];
             subscriber1 = PathDatum.Datum[0].Build<TS1>(this);
             subscriber2 = PathDatum.Datum[1].Build<TS2>(this);

@@ -441,14 +441,21 @@ end
             executingTipCallbacks.Clear();
             executingTipCallbacks.AddRange(list);
 
+            // Every callback gets the tip's table; the tip is done once, after them all.
+            var anyDone = false;
             foreach (var cb in executingTipCallbacks)
             {
                 var done = true;
                 cb.Cast<TipSubscribeDelegate>()(tipId, tipData?.luaTable, ref done);
                 if (done)
                 {
-                    TipManager.NotifyTipDone(tipId);
+                    anyDone = true;
                 }
+            }
+
+            if (anyDone)
+            {
+                TipManager.NotifyTipDone(tipId);
             }
         }
 
@@ -525,12 +532,18 @@ end
 
         public void LuaSubscribeChild(string path, LuaFunction onChange)
         {
+            // A function already subscribed on this path is not subscribed again.
+            if (allSubNode.ContainsKey((path, onChange)))
+                return;
             var node = LuaSubNode.Obtain(path, onChange.Cast<Action<bool, string>>(), true);
             allSubNode.Add((path, onChange), node);
         }
 
         public void LuaSubscribe(string path, LuaFunction onChange)
         {
+            // A function already subscribed on this path is not subscribed again.
+            if (allSubNode.ContainsKey((path, onChange)))
+                return;
             var node = LuaSubNode.Obtain(path, onChange.Cast<Action<bool, string>>());
             allSubNode.Add((path, onChange), node);
         }

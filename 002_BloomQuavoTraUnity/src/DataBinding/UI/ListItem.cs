@@ -75,6 +75,12 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 		public void UpdateItemIndex(GameObject item, int index, string name)
 		{
 			var parent = item.transform;
+			// Moved to its index as InstantiateItem places a new clone.
+			if (index >= 0)
+			{
+				var anchor = ItemAsSibling && transform.parent != null ? transform : itemTemplate.transform;
+				parent.SetSiblingIndex(anchor.GetSiblingIndex() + index + 1);
+			}
 			NotifyChildrenItemInstantiate(itemTemplate.transform, parent, index, name);
 		}
 
@@ -116,6 +122,8 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 			item.name = itemTemplate.name;
 
 			item.SetActive(false);
+			// Pooled clones go last so they don't shift the indexed ones.
+			item.transform.SetAsLastSibling();
 			PoolItems.Enqueue(item);
 		}
 

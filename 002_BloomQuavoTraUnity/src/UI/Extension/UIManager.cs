@@ -125,6 +125,8 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
             // HandleOpendPage reads and removes openPages[0].
             HandleOpendPage(page);
 
+            // A page hidden under another comes back to the top, listed once.
+            openPages.Remove(page);
             openPages.Insert(0, page);
             page.transform.SetAsLastSibling();
 
