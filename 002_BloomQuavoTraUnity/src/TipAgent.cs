@@ -110,9 +110,11 @@ namespace Bloom.QuavoTra.Unity
             // the name is used when the index is negative. The manager keys agents by this string,
             // so a registered copy moves to its new key.
             var registered = isActiveAndEnabled;
-            if (registered) SingletonComponent<TipGameObjectManager>.Instance.Unregister(this);
+            if (registered)
+                SingletonComponent<TipGameObjectManager>.Instance.Unregister(this);
             Category = $"{origin.GetComponent<TipAgent>().Category}.{(index >= 0 ? index.ToString() : name)}";
-            if (registered) SingletonComponent<TipGameObjectManager>.Instance.Register(this);
+            if (registered)
+                SingletonComponent<TipGameObjectManager>.Instance.Register(this);
         }
 
         /// <summary>

@@ -31,10 +31,6 @@ namespace Bloom.QuavoTra.Unity
             queuedTips = new();
         }
 
-        /// <summary>
-        /// Awake already registers with TipManager, so calling Instance.Init() only makes the
-        /// manager exist before the first tip.
-        /// </summary>
         public void Init()
         {
         }

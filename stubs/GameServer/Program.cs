@@ -2,8 +2,7 @@
 // (NetworkConnection: magic 0x5A4D, 4-byte timestamp, 4-byte body length, big-endian; body is
 // MessagePack [name, payload]) on 127.0.0.1. It answers "request" frames with
 // ["reply", [cookie, cmd, value]] (auth gives a token made from the account; login succeeds only
-// with that account's token), answers a ping body with a pong body, prints every frame it
-// receives as one JSON line on stdout, and after a successful login sends the messages of a
+// with that account's token), prints every frame it receives as one JSON line on stdout, and after a successful login sends the messages of a
 // JSON-lines file (each line [name, payload]) as MessagePack.
 // Usage: GameServer <port> [messages.jsonl]   (port 0 picks a free one; the port goes to stderr)
 using System;
@@ -23,8 +22,6 @@ static class GameServer
 {
     const ushort Magic = 0x5A4D;
     const int MaxBody = 262144;
-    static readonly byte[] Ping = MessagePackSerializer.Serialize("ping");
-    static readonly byte[] Pong = MessagePackSerializer.Serialize("pong");
     static readonly object StdoutLock = new object();
     static string messagesFile;
 
@@ -106,11 +103,6 @@ static class GameServer
             return;
         }
         Print(MessagePackSerializer.ConvertToJson(body));
-        if (body.AsSpan().SequenceEqual(Ping))
-        {
-            SendFrame(stream, Pong);
-            return;
-        }
         if (MessagePackSerializer.Deserialize<object>(body) is not object[] msg || msg.Length < 2
             || !"request".Equals(msg[0]) || msg[1] is not object[] req || req.Length < 3)
             return;
@@ -128,28 +120,17 @@ static class GameServer
         switch (cmd?.ToLowerInvariant())
         {
             case "auth":
-                var account = Field(command, "Account", 0) as string;
+                var account = Field(command, 0) as string;
                 if (account == null) w.WriteNil();
                 else w.Write(TokenFor(account));
                 break;
             case "login":
-                var acc = Field(command, "Account", 0) as string;
-                var token = Field(command, "Token", 4) as string;
+                var acc = Field(command, 0) as string;
+                var token = Field(command, 4) as string;
                 loggedIn = acc != null && token == TokenFor(acc);
                 var reason = loggedIn ? null : (acc == null ? "no account" : "bad token");
-                // The reply takes the shape of the request: a map with names, or an array.
-                if (command is IDictionary<object, object>)
-                {
-                    w.WriteMapHeader(3);
-                    w.Write("Result"); w.Write(loggedIn);
-                    w.Write("Reason"); w.Write(reason);
-                    w.Write("Data"); w.Write(loggedIn ? acc : null);
-                }
-                else
-                {
-                    w.WriteArrayHeader(3);
-                    w.Write(loggedIn); w.Write(reason); w.Write(loggedIn ? acc : null);
-                }
+                w.WriteArrayHeader(3);
+                w.Write(loggedIn); w.Write(reason); w.Write(loggedIn ? acc : null);
                 break;
             default:
                 // An unknown request gets a nil value: the client's sign of a server-side error.
@@ -162,11 +143,9 @@ static class GameServer
             SendMessagesFile(stream);
     }
 
-    // Reads a field of a command sent as a map (by name) or as an array (by position).
-    static object Field(object command, string name, int index)
+    // Reads a field of a command, sent as an array, by position.
+    static object Field(object command, int index)
     {
-        if (command is IDictionary<object, object> map)
-            return map.TryGetValue(name, out var v) ? v : null;
         if (command is object[] arr && arr.Length > index)
             return arr[index];
         return null;

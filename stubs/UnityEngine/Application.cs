@@ -101,12 +101,9 @@ namespace UnityEngine
 
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null", null);
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, Format(format, args), null);
-        public static void LogErrorFormat(Object context, string format, params object[] args) => LogErrorFormat(format, args);
 
         public static void LogException(Exception exception) =>
             Write(LogType.Exception, exception.GetType().FullName + ": " + exception.Message, exception.StackTrace);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
     }
 
     public static class Time
@@ -115,7 +112,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float realtimeSinceStartup { get; private set; }
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
@@ -124,13 +120,12 @@ namespace UnityEngine
             deltaTime = unscaledDeltaTime = dt;
             time += dt;
             unscaledTime += dt;
-            realtimeSinceStartup += dt;
         }
 
         internal static void Reset()
         {
             frameCount = 0;
-            deltaTime = unscaledDeltaTime = time = unscaledTime = realtimeSinceStartup = 0;
+            deltaTime = unscaledDeltaTime = time = unscaledTime = 0;
         }
     }
 }

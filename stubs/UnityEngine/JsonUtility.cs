@@ -1,16 +1,14 @@
 // Stand-in for Unity's JsonUtility, written from this project's callers, over System.Text.Json: the
-// serialized fields (public, or private with [SerializeField]) are read and written by name;
+// serialized fields (public, or private with [SerializeField]) are read by name;
 // nested [Serializable] classes and structs, arrays and lists are followed; enums are numbers.
-// ISerializationCallbackReceiver hears OnBeforeSerialize / OnAfterDeserialize as in Unity.
+// ISerializationCallbackReceiver hears OnAfterDeserialize as in Unity.
 // An Object reference may be given as a string: the Resources path to load it from.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Text;
 using System.Text.Json;
 using UnityEngine.StandIn;
 
@@ -20,15 +18,6 @@ namespace UnityEngine
     {
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-
-        public static object FromJson(string json, Type type)
-        {
-            object obj = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateUninitialized(type) : New(type);
-            FromJsonOverwrite(json, obj);
-            return obj;
-        }
-
         /// <summary>Sets the fields named in json; the others keep their values.</summary>
         public static void FromJsonOverwrite(string json, object objectToOverwrite)
         {
@@ -37,19 +26,6 @@ namespace UnityEngine
                 if (doc.RootElement.ValueKind != JsonValueKind.Object)
                     throw new ArgumentException("JSON must represent an object type.");
                 Overwrite(doc.RootElement, objectToOverwrite);
-            }
-        }
-
-        public static string ToJson(object obj) => ToJson(obj, false);
-
-        public static string ToJson(object obj, bool prettyPrint)
-        {
-            if (obj == null) return "";
-            using (var stream = new MemoryStream())
-            {
-                using (var writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = prettyPrint }))
-                    WriteObject(writer, obj);
-                return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
 
@@ -130,72 +106,6 @@ namespace UnityEngine
                 foreach (var item in json.EnumerateArray())
                     items.Add(Read(item, elementType, null));
             return items;
-        }
-
-        static void WriteObject(Utf8JsonWriter writer, object obj)
-        {
-            if (obj is ISerializationCallbackReceiver r) r.OnBeforeSerialize();
-            writer.WriteStartObject();
-            foreach (var f in SerializedFields(obj.GetType()))
-            {
-                writer.WritePropertyName(f.Name);
-                WriteValue(writer, f.GetValue(obj), f.FieldType);
-            }
-            writer.WriteEndObject();
-        }
-
-        static void WriteValue(Utf8JsonWriter writer, object value, Type type)
-        {
-            switch (value)
-            {
-                case null when type == typeof(string):
-                    writer.WriteStringValue("");
-                    return;
-                case null when typeof(Object).IsAssignableFrom(type):
-                    writer.WriteStartObject();
-                    writer.WriteNumber("instanceID", 0);
-                    writer.WriteEndObject();
-                    return;
-                case null when type.IsArray || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)):
-                    writer.WriteStartArray();
-                    writer.WriteEndArray();
-                    return;
-                case null:
-                    writer.WriteNullValue();
-                    return;
-                case string s:
-                    writer.WriteStringValue(s);
-                    return;
-                case bool b:
-                    writer.WriteBooleanValue(b);
-                    return;
-                case Enum e:
-                    writer.WriteNumberValue(Convert.ToInt64(e, CultureInfo.InvariantCulture));
-                    return;
-                case float f:
-                    writer.WriteNumberValue(f);
-                    return;
-                case double d:
-                    writer.WriteNumberValue(d);
-                    return;
-                case Object o:
-                    writer.WriteStartObject();
-                    writer.WriteNumber("instanceID", RuntimeHelpers.GetHashCode(o));
-                    writer.WriteEndObject();
-                    return;
-                case IList list:
-                    writer.WriteStartArray();
-                    var elementType = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
-                    foreach (var item in list) WriteValue(writer, item, elementType);
-                    writer.WriteEndArray();
-                    return;
-            }
-            if (value.GetType().IsPrimitive || value is decimal)
-            {
-                writer.WriteNumberValue(Convert.ToDecimal(value, CultureInfo.InvariantCulture));
-                return;
-            }
-            WriteObject(writer, value);
         }
     }
 }

@@ -57,8 +57,6 @@ namespace UnityEngine
         /// <summary>Destroyed at the end of the current frame.</summary>
         public static void Destroy(Object obj) => Engine.DestroyLater(obj);
 
-        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
-
         /// <summary>
         /// There is one scene and it is never unloaded; the root is only remembered, so that
         /// Player.Reset(keepDontDestroyOnLoad: true) keeps it.

@@ -15,8 +15,8 @@ public class SlicedFilledImage : MonoBehaviour
 
 /// <summary>
 /// Stand-in for a timer that runs with the frames: onUpdate gets the elapsed seconds each frame,
-/// onComplete runs when duration is reached, and a looped timer starts over. It stops when
-/// cancelled or when its owner is destroyed.
+/// onComplete runs when duration is reached, and a looped timer starts over. It stops when its
+/// owner is destroyed.
 /// </summary>
 public class Timer
 {
@@ -33,8 +33,7 @@ public class Timer
     public float duration { get; private set; }
     public bool isLooped { get; set; }
     public bool isCompleted { get; private set; }
-    public bool isCancelled { get; private set; }
-    public bool isDone => isCompleted || isCancelled || (hasOwner && autoDestroyOwner == null);
+    public bool isDone => isCompleted || (hasOwner && autoDestroyOwner == null);
 
     private Timer(float duration, Action onComplete, Action<float> onUpdate, bool isLooped, bool useRealTime, MonoBehaviour autoDestroyOwner)
     {
@@ -60,11 +59,6 @@ public class Timer
         var timer = new Timer(duration, onComplete, onUpdate, isLooped, useRealTime, autoDestroyOwner);
         timers.Add(timer);
         return timer;
-    }
-
-    public void Cancel()
-    {
-        isCancelled = true;
     }
 
     private void Tick()

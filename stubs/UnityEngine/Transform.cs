@@ -122,8 +122,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Mul(lossyScale, p);
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
         public Vector3 InverseTransformPoint(Vector3 p) => Div(Inverse(rotation) * (p - position), lossyScale);
 
         public Vector3 InverseTransformDirection(Vector3 d) => Inverse(rotation) * d;

@@ -17,8 +17,7 @@ namespace Bloom.QuavoTra.Tests
             peer?.Dispose();
         }
 
-        static object Field(object command, string name, int index) =>
-            command is IDictionary<object, object> map ? map[name] : ((object[])command)[index];
+        static object Field(object command, int index) => ((object[])command)[index];
 
         void Start(out Func<(int, int)> counts)
         {
@@ -35,11 +34,11 @@ namespace Bloom.QuavoTra.Tests
         static (int cookie, string cmd, object command) Auth(Peer peer, string token, out string authCmd)
         {
             var auth = peer.NextRequest();
-            Assert.Equal("ann", Field(auth.command, "Account", 0));
+            Assert.Equal("ann", Field(auth.command, 0));
             authCmd = auth.cmd;
             peer.Reply(auth.cookie, auth.cmd, $"\"{token}\"");
             var login = peer.NextRequest();
-            Assert.Equal((token, "ann", "1.0", "dev"), (Field(login.command, "Token", 4), Field(login.command, "Account", 0), Field(login.command, "Version", 2), Field(login.command, "DeviceUid", 3)));
+            Assert.Equal((token, "ann", "1.0", "dev"), (Field(login.command, 4), Field(login.command, 0), Field(login.command, 2), Field(login.command, 3)));
             return login;
         }
 
@@ -79,7 +78,7 @@ namespace Bloom.QuavoTra.Tests
             var login = Auth(peer, "tok", out var authCmd);
             var again = peer.NextRequest(6000);
             Assert.NotEqual(login.cmd, authCmd);
-            Assert.Equal((authCmd, "ann"), (again.cmd, Field(again.command, "Account", 0)));
+            Assert.Equal((authCmd, "ann"), (again.cmd, Field(again.command, 0)));
         }
     }
 }

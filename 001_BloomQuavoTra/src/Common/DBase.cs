@@ -353,7 +353,8 @@ namespace Bloom.QuavoTra.Common
                     var keys = ListPool<string>.Request();
                     foreach (var pair in Target)
                     {
-                        if (!pair.Value.HasData) continue;
+                        if (!pair.Value.HasData)
+                            continue;
                         if (node.ContainsKey(pair.Key))
                             continue;
 
@@ -781,7 +782,8 @@ namespace Bloom.QuavoTra.Common
                         factory.Begin();
                     foreach (var child in Target)
                     {
-                        if (!child.Value.HasData) continue;
+                        if (!child.Value.HasData)
+                            continue;
                         if (child.Key == "__list_update")
                             continue;
                         if (factory != null && !factory.PreFilter(child.Key))
@@ -1823,7 +1825,8 @@ namespace Bloom.QuavoTra.Common
             /// </summary>
             protected virtual void SetNodeChildDataWithoutPublish(bool has)
             {
-                if (!CachedNodeHasChildData.ContainsKey(this)) CachedNodeHasChildData[this] = hasChildData;
+                if (!CachedNodeHasChildData.ContainsKey(this))
+                    CachedNodeHasChildData[this] = hasChildData;
                 hasChildData = has;
             }
 
@@ -1843,7 +1846,10 @@ namespace Bloom.QuavoTra.Common
             protected virtual void SetNodeData(NodeData data)
             {
                 if (this.data != null && this.data.CompareData(data))
-                { data?.Retain(); return; }
+                {
+                    data?.Retain();
+                    return;
+                }
 
                 if (!CachedNodeData.TryGetValue(this, out var cd))
                 {

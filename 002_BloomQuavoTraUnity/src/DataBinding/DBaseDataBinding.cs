@@ -534,10 +534,14 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             if (Targets == null)
             {
                 var type = ((BindingTargetType)Attribute.GetCustomAttribute(GetType(), typeof(BindingTargetType)))?.TargetType;
-                var target = type == null ? null
-                    : typeof(Component).IsAssignableFrom(type) ? new BindingTargetComponent { Component = GetComponent(type) }
-                    : (IBindingTargetData)Activator.CreateInstance(type);
-                if (target != null) target.GameObject = gameObject;
+                IBindingTargetData target = null;
+                if (type != null && typeof(Component).IsAssignableFrom(type))
+                    target = new BindingTargetComponent { Component = GetComponent(type) };
+                else if (type != null)
+                    target = (IBindingTargetData)Activator.CreateInstance(type);
+
+                if (target != null)
+                    target.GameObject = gameObject;
                 Targets = target == null ? new IBindingTargetData[0] : new[] { target };
             }
 

@@ -9,6 +9,18 @@ using LuaDLL = XLua.LuaDLL.Lua;
 
 namespace Bloom.QuavoTra.Gameplay
 {
+    internal class OperationManager
+    {
+        /// <summary>
+        /// 加载Lua运营片段到xlua
+        /// </summary>
+        public void LoadLuaOperation(string filePath, string name1, byte[] chunk)
+        {
+            Log.Info("OperationManager.Lua", "Load lua operation {0}", name1);
+            xLuaManager.Instance.DoScript(chunk, filePath, table => table.ForEach<string, LuaFunction>((name, func) => xLuaManager.Instance.SetGlobal(name, func)), null);
+        }
+    }
+
     [MessageName("run_lua")]
     [MessagePackObject]
     public struct RunLua : IAutoProcessMessage

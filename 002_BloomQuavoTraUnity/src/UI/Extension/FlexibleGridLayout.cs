@@ -206,7 +206,6 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
             // With no children the modulo steps below would divide by zero, so stop here.
             if (rectChildren.Count <= 0)
                 return;
-            // Every alignment is applied by the offset tables below; no case adds to them.
             switch (layoutAlignment)
             {
                 case TextAnchor.UpperLeft:

@@ -252,7 +252,11 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
         {
             // Hooks are registered under the requested page name, which SetPageName may map to
             // this page.
-            foreach (var pair in overridePageNames) if (pair.Value == pageName) pageName = pair.Key;
+            foreach (var pair in overridePageNames)
+            {
+                if (pair.Value == pageName)
+                    pageName = pair.Key;
+            }
             if (!openActions.TryGetValue(pageName, out var panels))
             {
                 return;
