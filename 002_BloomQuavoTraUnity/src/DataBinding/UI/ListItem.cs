@@ -78,8 +78,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 			// Moved to its index as InstantiateItem places a new clone.
 			if (index >= 0)
 			{
-				var anchor = ItemAsSibling && transform.parent != null ? transform : itemTemplate.transform;
-				parent.SetSiblingIndex(anchor.GetSiblingIndex() + index + 1);
+				SetItemSiblingIndex(parent, index);
 			}
 			NotifyChildrenItemInstantiate(itemTemplate.transform, parent, index, name);
 		}
@@ -95,15 +94,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 			item.name = itemTemplate.name + "_" + (string.IsNullOrEmpty(name) ? (index + 1).ToString() : name);
 			if (index >= 0)
 			{
-				if (parent == transform.parent)
-				{
-					// Sibling clones are placed after this object: index 0 goes right after it.
-					item.transform.SetSiblingIndex(transform.GetSiblingIndex() + index + 1);
-				}
-				else
-				{
-					item.transform.SetSiblingIndex(itemTemplate.transform.GetSiblingIndex() + index + 1);
-				}
+				SetItemSiblingIndex(item.transform, index);
 			}
 			Items.Add(item);
 
@@ -114,6 +105,19 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 			}
 
 			return item;
+		}
+
+		private void SetItemSiblingIndex(Transform item, int index)
+		{
+			if (item.parent == transform.parent)
+			{
+				// Sibling clones are placed after this object: index 0 goes right after it.
+				item.SetSiblingIndex(transform.GetSiblingIndex() + index + 1);
+			}
+			else
+			{
+				item.SetSiblingIndex(itemTemplate.transform.GetSiblingIndex() + index + 1);
+			}
 		}
 
 		public void RecycleItem(GameObject item)
