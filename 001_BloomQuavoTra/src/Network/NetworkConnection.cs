@@ -284,6 +284,8 @@ namespace Bloom.QuavoTra.Network
         // 释放套接字及其资源
         public void Dispose()
         {
+            // Nothing more is read from this connection until it connects again.
+            StopRecvMessage();
             // Read the socket before disposing the args that hold it.
             var conn = connSAEA.UserToken as Socket;
 
@@ -381,7 +383,6 @@ namespace Bloom.QuavoTra.Network
             // state and live socket.
             OnClose.SafeInvoke(reason);
             state = ConnectionState.None;
-            StopRecvMessage();
             Dispose();
         }
 
@@ -554,7 +555,6 @@ namespace Bloom.QuavoTra.Network
             // A failure tears everything down and rebuilds it, so the connection object can
             // reconnect. As in Close, the state goes first, so a waiting send thread stops.
             state = ConnectionState.None;
-            StopRecvMessage();
             Dispose();
             Init();
 
