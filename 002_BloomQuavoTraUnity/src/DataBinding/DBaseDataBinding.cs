@@ -504,6 +504,27 @@ namespace Bloom.QuavoTra.Unity.DataBinding
 
             subscribers = new IDBaseSubscriber[PathDatum.Datum.Length];
         }
+
+        /// <summary>
+        /// Pads PathDatum to count paths: an unset path binds the context's own node, or
+        /// TrySubscribe warns that no binding path is set. The subscribers are sized here too, for
+        /// a component that no deserialization ran on.
+        /// </summary>
+        protected void PreparePaths(int count)
+        {
+            var datum = PathDatum.Datum ?? new DBasePathData[0];
+            if (datum.Length < count)
+            {
+                var length = datum.Length;
+                System.Array.Resize(ref datum, count);
+                for (int i = length; i < count; i++)
+                    datum[i] = new DBasePathData { RawString = "", Array = new string[0] };
+                PathDatum.Datum = datum;
+            }
+
+            if (subscribers?.Length != datum.Length)
+                subscribers = new IDBaseSubscriber[datum.Length];
+        }
     }
 
     public abstract class DataBindingTarget<T> : MonoBehaviour, IHasBindingTarget<T>

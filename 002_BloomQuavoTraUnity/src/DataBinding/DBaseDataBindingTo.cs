@@ -13,15 +13,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         protected override void Awake()
         {
             base.Awake();
-            if (PathDatum.Datum == null || PathDatum.Datum.Length == 0)
-            {
-                // With no configured path, one empty path is created: it binds the context's own
-                // node, or TrySubscribe warns that no binding path is set.
-                PathDatum.Datum = new DBasePathData[] { new DBasePathData { RawString = "", Array = new string[0] } };
-            }
-
-            // Sized here too, for a component that no deserialization ran on.
-            if (subscribers?.Length != PathDatum.Datum.Length) subscribers = new IDBaseSubscriber[PathDatum.Datum.Length];
+            PreparePaths(1);
             subscriber = PathDatum.Datum[0].Build<TS>(this);
         }
 
@@ -64,18 +56,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         protected override void Awake()
         {
             base.Awake();
-            var datum = PathDatum.Datum ?? new DBasePathData[0];
-            if (datum.Length < 2)
-            {
-                // Unset paths bind the context's own node, as in the one-source Awake.
-                var length = datum.Length;
-                System.Array.Resize(ref datum, 2);
-                for (int i = length; i < 2; i++)
-                    datum[i] = new DBasePathData { RawString = "", Array = new string[0] };
-                PathDatum.Datum = datum;
-            }
-
-            if (subscribers?.Length != PathDatum.Datum.Length) subscribers = new IDBaseSubscriber[PathDatum.Datum.Length];
+            PreparePaths(2);
             subscriber1 = PathDatum.Datum[0].Build<TS1>(this);
             subscriber2 = PathDatum.Datum[1].Build<TS2>(this);
         }

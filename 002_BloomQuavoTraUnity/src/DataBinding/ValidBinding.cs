@@ -22,14 +22,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         protected override void Awake()
         {
             base.Awake();
-
-            // With no path set, an empty path is used.
-            if (PathDatum.Datum == null || PathDatum.Datum.Length == 0)
-            {
-                PathDatum.Datum = new DBasePathData[] { new DBasePathData() {RawString = "", Array = new string[0]} };
-            }
-
-            if (subscribers?.Length != PathDatum.Datum.Length) subscribers = new IDBaseSubscriber[PathDatum.Datum.Length];
+            PreparePaths(1);
 
             // Subscribes to whether the path exists, not its value.
             subscriber = PathDatum.Datum[0].BuildExistence(this);
