@@ -20,6 +20,9 @@ namespace Bloom.QuavoTra.Tests
             var all = new List<string>();
             var mine = new List<int>();
             TipManager.OnTip((c, id) => { if (active) all.Add(c); }, id => active && held.Contains(id));
+            Action<string, int> once = null;
+            once = (c, id) => TipManager.UnsubscribeTip("tt_cat", once);
+            TipManager.SubscribeTip("tt_cat", once);
             Action<string, int> sub = (c, id) => mine.Add(id);
             TipManager.SubscribeTip("tt_cat", sub);
 

@@ -110,7 +110,8 @@ namespace Bloom.QuavoTra.Gameplay
         {
             if (callbacks.TryGetValue(category, out var list))
             {
-                foreach (var callback in list)
+                // A copy, so a listener may subscribe or unsubscribe while the category fires.
+                foreach (var callback in list.ToArray())
                     callback.SafeInvoke(category, id);
             }
 
