@@ -46,13 +46,24 @@ namespace Bloom.QuavoTra.Tests
         public void LoginWithTheAuthTokenGetsReadyOnceAndADropGetsPending()
         {
             Start(out var counts);
+            int early = 0;
+            Action onEarly = () => early++;
+            game.GetReady += onEarly;
             var login = Auth(peer, "tok-ann", out _);
             peer.Reply(login.cookie, login.cmd, "[true,null,null]");
             Assert.True(Frames.Pump(() => counts().Item1 == 1));
+            game.GetReady -= onEarly;
             Frames.Run(30);
             Assert.Equal((1, 0), counts());
             peer.Socket.Close();
             Assert.True(Frames.Pump(() => counts().Item2 == 1));
+            // A handler removed after readiness does not run on the next one.
+            OnlineServer.Game.Connect();
+            peer.WaitClient();
+            login = Auth(peer, "tok-ann", out _);
+            peer.Reply(login.cookie, login.cmd, "[true,null,null]");
+            Assert.True(Frames.Pump(() => counts().Item1 == 2));
+            Assert.Equal(1, early);
         }
 
         [Fact]

@@ -28,12 +28,7 @@ namespace Bloom.QuavoTra.Gameplay
             }
             remove
             {
-                // While ready, handlers run immediately and are never stored, so there is nothing
-                // to remove.
-                if (this.isReady)
-                {
-                    return;
-                }
+                // A handler stored before readiness is removed even once the session is ready.
                 this.getReady -= value;
             }
         }
