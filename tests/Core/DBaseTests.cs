@@ -41,6 +41,11 @@ namespace Tests.Core
             Set("t.n", 3);
             Assert.Equal(2, Get<int>("p.k"));
             Assert.Equal(3, Get<int>("p.n"));
+            // Watching a path below the link that the target lacks leaves nothing on the target.
+            Action<DataExistence> onExist = e => { };
+            db.SubscribeExistence(P("p.x.y"), onExist);
+            db.UnsubscribeExistence(P("p.x.y"), onExist);
+            Assert.False(Probe.NodeExists("t.x"));
             db.Delete(P("p"));
             Assert.False(Has<int>("p.k"));
             Assert.Equal(2, Get<int>("t.k"));

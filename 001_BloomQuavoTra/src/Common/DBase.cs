@@ -336,7 +336,7 @@ namespace Bloom.QuavoTra.Common
                 {
                     if (node == Node)
                         return;
-                    if (node.data == null)   // 不会走到
+                    if (node.data != null && node.data.IsIndependent)   // 不会走到
                         return;
 
                     var target = GetTargetDescendantNode(node, Node, Target);
