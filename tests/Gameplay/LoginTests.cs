@@ -22,7 +22,7 @@ namespace Bloom.QuavoTra.Tests
         void Start(out Func<(int, int)> counts)
         {
             peer = GameLink.Connect();
-            game = new GameplayOnline { Account = "ann", Version = "1.0", DeviceUid = "dev" };
+            game = new GameplayOnline { Account = "ann", PasswordMD5 = "pw-ann", Version = "1.0", DeviceUid = "dev" };
             int ready = 0, pending = 0;
             game.GetReady += () => ready++;
             game.GetPending += () => pending++;
@@ -34,7 +34,7 @@ namespace Bloom.QuavoTra.Tests
         static (int cookie, string cmd, object command) Auth(Peer peer, string token, out string authCmd)
         {
             var auth = peer.NextRequest();
-            Assert.Equal("ann", Field(auth.command, 0));
+            Assert.Equal(("ann", "pw-ann"), (Field(auth.command, 0), Field(auth.command, 1)));
             authCmd = auth.cmd;
             peer.Reply(auth.cookie, auth.cmd, $"\"{token}\"");
             var login = peer.NextRequest();

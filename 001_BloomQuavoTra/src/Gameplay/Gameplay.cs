@@ -82,6 +82,10 @@ namespace Bloom.QuavoTra.Gameplay
 
     public class GameplayOnline : Gameplay
     {
+        /// <summary>
+        /// The account's credential, sent with Auth; the host sets it with Account.
+        /// </summary>
+        public string PasswordMD5 = string.Empty;
         private string token = null;
         private bool logined = false;
         private bool retryLoginGame = false;
@@ -166,7 +170,7 @@ namespace Bloom.QuavoTra.Gameplay
 
             if (string.IsNullOrEmpty(this.token))
             {
-                OnlineServer.Game.SendRequest<Auth, string>(new Auth { Account = this.Account, PasswordMD5 = "passwordMD5" }, OnAuthRespond, OnAuthTimeout);
+                OnlineServer.Game.SendRequest<Auth, string>(new Auth { Account = this.Account, PasswordMD5 = this.PasswordMD5 }, OnAuthRespond, OnAuthTimeout);
                 return;
             }
             OnlineServer.Game.SendRequest<Login, Login.Reply>(new Login { Account = this.Account, AccountId = this.Account, Version = this.Version, DeviceUid = this.DeviceUid, Token = this.token }, OnLoginRespond, OnLoginTimeout);
