@@ -29,8 +29,8 @@ namespace Bloom.QuavoTra.Gameplay
 
             if (requestAsyncOperations.TryGetValue(name, out var aciton2)) {
                 // If the delegate throws before returning a task, SafeInvoke gives a null task,
-                // and awaiting it throws.
-                return await aciton2.SafeInvoke();
+                // and the operation reports false.
+                return await (aciton2.SafeInvoke() ?? Task.FromResult(false));
             }
 
             return false;
