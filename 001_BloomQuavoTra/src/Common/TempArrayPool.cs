@@ -66,7 +66,7 @@ namespace Bloom.QuavoTra.Common
                 {
                     if (records.Count > 0)
                     {
-                        Start = records[0].Value;
+                        Start = records[0].Key.Offset;
                     }
                     if (records.Count <= 0 || Start == End)
                     {
