@@ -117,17 +117,17 @@ namespace Bloom.QuavoTra.Gameplay
                         Log.Error("Reply msg {0} contains a nil value, usually it means an error has occurred on server", cmd);
                     }
                     else {
+                        var result = default(T);
                         try {
-                            var result = MessagePackSerializer.Deserialize<T>(ref reader);
-                            Success(result);
+                            result = MessagePackSerializer.Deserialize<T>(ref reader);
                         }
                         catch(Exception e)
                         {
                             Log.Exception(e);
                             Log.Error("Reply msg {0} doesn't contain an valid value.", cmd);
                             // Success is still called, with default(T), after a bad payload.
-                            Success(default);
                         }
+                        Success(result);
                     }
                 }
             }
@@ -455,17 +455,17 @@ namespace Bloom.QuavoTra.Gameplay
                 if (timeMessage.Key > time)
                     break;
                 ++lastIndex;
-                // If one message throws, the rest of that time slot is skipped and their buffers
-                // are not disposed.
-                try {
-                    foreach (var message in timeMessage.Value) {
+                // A message that throws is logged, and the rest of that time slot still runs;
+                // every buffer is disposed.
+                foreach (var message in timeMessage.Value) {
+                    try {
                         OnMessageProcess(message.Memory);
-                        message.Dispose();
                     }
-                }
-                catch(Exception e)
-                {
-                    Log.Exception(e);
+                    catch(Exception e)
+                    {
+                        Log.Exception(e);
+                    }
+                    message.Dispose();
                 }
             }
             while (lastIndex-- > 0)
