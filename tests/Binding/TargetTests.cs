@@ -95,6 +95,7 @@ namespace Tests.Binding
                 anim = go.GetComponent<Animator>();
                 anim.AddState("idle", 1, true);
                 anim.AddState("run", 2, true);
+                anim.AddState("wave", 1.5f, true, 1);
                 Bind<IntValueBinding>(go, "me.n", Set(Target<AnimatorParameterTarget>(go), "ParameterName", "hp"));
                 Bind<BoolValueBinding>(go, "me.b", Set(Target<AnimatorParameterTarget>(go), "ParameterName", "dead"));
                 Bind<FloatValueBinding>(go, "me.f", Targets(Set(Target<AnimatorParameterTarget>(go), "ParameterName", "speed"), Target<AnimatorSpeedTarget>(go)));
@@ -111,6 +112,10 @@ namespace Tests.Binding
             Assert.Equal(0.25f, anim.GetCurrentAnimatorStateInfo(0).normalizedTime, 3);
             Put("me.t", -0.5f);
             Assert.Equal(0.75f, anim.GetCurrentAnimatorStateInfo(0).normalizedTime, 3);
+            // Each layer wraps the time by its own clip's length.
+            Put("me.t", 2.5f);
+            Assert.Equal(0.25f, anim.GetCurrentAnimatorStateInfo(0).normalizedTime, 3);
+            Assert.Equal(0.667f, anim.GetCurrentAnimatorStateInfo(1).normalizedTime, 3);
         }
 
         [Fact]

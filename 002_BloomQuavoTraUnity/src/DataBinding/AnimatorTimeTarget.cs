@@ -24,13 +24,13 @@ namespace Bloom.QuavoTra.Unity.DataBinding
                 var length = state.length;
                 // Wraps the time into one clip length; with length 2, a value of -0.5 becomes 1.5,
                 // played at 0.75 normalized.
-                value %= length;
-                if (value < 0)
+                var time = value % length;
+                if (time < 0)
                 {
-                    value = length + value;
+                    time = length + time;
                 }
 
-                MyComponent.Play(state.fullPathHash, i, value / length);
+                MyComponent.Play(state.fullPathHash, i, time / length);
             }
         }
 
