@@ -100,6 +100,17 @@ namespace Tests.Binding
             Hero(0, "h8", "Pike");
             Hero(2, "h6", "Fenn");
             Assert.Equal(("Pike Lark Fenn", "hero_h8 hero_h7 hero_h6"), (Shown(list), string.Join(" ", Children(list).Where(t => t.gameObject.activeSelf).Select(t => t.name))));
+
+            // A list relinked to another list with the same keys shows the new rids.
+            Delete("player.heroes");
+            Put("squad.0.rid", "h9");
+            Put("squad.0.name", "Zed");
+            Put("guild.0.rid", "h10");
+            Put("guild.0.name", "Yan");
+            db.Link(new[] { "player", "heroes" }, new[] { "squad" });
+            Assert.Equal("Zed", Shown(list));
+            db.Link(new[] { "player", "heroes" }, new[] { "guild" });
+            Assert.Equal("Yan", Shown(list));
             Assert.Empty(exceptions);
         }
 

@@ -118,8 +118,14 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 				return;
 			}
 
+			// A key that already has a subscriber (e.g. the list relinked) keeps it; it follows the
+			// key's rid itself.
+			if (sub != null)
+			{
+				return;
+			}
+
 			sub = GetDPath(key).Build<string>(this);
-			// Add throws if this key already has a subscriber.
 			ridSubscribers.Add(key, sub);
 			if (!sub.TrySubscribe())
 			{
