@@ -24,7 +24,9 @@ namespace Tests.Binding
             Assert.True(helper.IsQueryablePath(new[] { "player", "heroes", "Count" }));
             Assert.True(helper.IsQueryablePath(new[] { "player", "heroes", "2", "rid" }));
             Assert.True(helper.IsQueryablePath(new[] { "player", "items", "0" }));
-            Assert.False(helper.IsQueryablePath(new[] { "me", "a", "b" }));
+            // A true key and _Any_ accept the nodes below them too.
+            Assert.True(helper.IsQueryablePath(new[] { "me", "a", "b" }));
+            Assert.True(helper.IsQueryablePath(new[] { "player", "name", "first" }));
             Assert.False(helper.IsQueryablePath(new[] { "player", "secret" }));
             Assert.Equal("hero", helper.GetPathCurrentName(new[] { "player", "heroes", "1" }));
             Assert.Equal("player", helper.GetPathCurrentName(new[] { "player" }));

@@ -197,12 +197,12 @@ namespace Bloom.QuavoTra.Unity.DataBinding
 
                 // Under _Any_ = true, any unknown key is accepted along with the path below it.
                 if (!t.HasKey(key) && t.HasKey(ANY_KEY) && t[ANY_KEY].IsBoolean && t[ANY_KEY].AsBoolean.Value)
-                    return i + 1;
+                    return path.Length;
 
                 var v = t[key];
 
                 // A true value accepts the rest of the path without further checks.
-                if (v.IsBoolean && v.AsBoolean.Value) return i + 1;
+                if (v.IsBoolean && v.AsBoolean.Value) return path.Length;
 
                 if (!v.IsTable) return i;
 
