@@ -160,6 +160,7 @@ namespace Tests.Binding
             Image image = null;
             SpriteRenderer sr = null;
             GameObject fx = null;
+            StringValueBinding prefab = null;
             Addressables.Catalog.Add("a", a, "image", "sprite");
             Addressables.Catalog.Add("b", b, "image", "sprite");
             Addressables.Catalog.Add("fx1", new GameObject("fx1"), "prefab");
@@ -172,7 +173,7 @@ namespace Tests.Binding
                 sr = go.GetComponent<SpriteRenderer>();
                 fx = Go("fx", go);
                 Bind<StringValueBinding>(go, "me.s", Targets(Target<ImageTarget>(go), Target<SpriteRendererTarget>(go)));
-                Bind<StringValueBinding>(go, "me.fx", Target<PrefabTarget>(fx));
+                prefab = Bind<StringValueBinding>(go, "me.fx", Target<PrefabTarget>(fx));
             });
             Put("me.s", "a");
             Put("me.fx", "fx1");
@@ -186,6 +187,11 @@ namespace Tests.Binding
             Assert.Equal(1, Enumerable.Range(0, fx.transform.childCount).Count(i => fx.transform.GetChild(i).gameObject.activeSelf));
             Put("me.s", "");
             Assert.Equal((start, 0), (image.sprite, Addressables.Catalog.LoadCount(b)));
+            // Destroying the binding releases its live instance.
+            var instance = fx.transform.GetChild(fx.transform.childCount - 1).gameObject;
+            Object.Destroy(prefab);
+            Player.Frame();
+            Assert.False(Addressables.ReleaseInstance(instance));
         }
 
         [Fact]

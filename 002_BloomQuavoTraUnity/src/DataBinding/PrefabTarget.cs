@@ -81,6 +81,12 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             lastInstance = result;
         }
 
+        public override void OnDestroy()
+        {
+            Cleanup();
+            base.OnDestroy();
+        }
+
         /// <summary>
         /// Deactivates and releases the current instance and forgets its value; does nothing when
         /// no instance exists.
