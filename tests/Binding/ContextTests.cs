@@ -88,6 +88,12 @@ namespace Tests.Binding
             Assert.Equal("Cara", text.text);
             anchor.CurrentContent = items[0];
             Assert.Equal("Aria", text.text);
+            // Moved to another hierarchy and disabled there, it no longer follows the anchor.
+            detail.transform.SetParent(Go("elsewhere").transform, false);
+            detail.gameObject.SetActive(false);
+            detail.gameObject.SetActive(true);
+            anchor.CurrentContent = items[2];
+            Assert.Equal(("player.heroes.0", "Aria"), (Path(detail), text.text));
         }
 
         [Fact]

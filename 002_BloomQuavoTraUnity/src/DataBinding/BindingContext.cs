@@ -221,6 +221,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
                         anchor.onChange.RemoveListener(parseAnchorAction);
                     }
                     anchor.onChange.AddListener(parseAnchorAction);
+                    listenedAnchors.Add(anchor);
                     // Links to the first active anchor whose content parses, so a nearer anchor
                     // wins over outer ones.
                     if (anchor.gameObject.activeInHierarchy
@@ -239,9 +240,9 @@ namespace Bloom.QuavoTra.Unity.DataBinding
 
         protected void OnDisable()
         {
-            contentAnchorList.Clear();
-            GetComponentsInParent(true,contentAnchorList);
-            foreach (var anchor in contentAnchorList)
+            // The anchors listened to at enable, which are no longer parents if this object was
+            // moved to another hierarchy since.
+            foreach (var anchor in listenedAnchors)
             {
                 if (anchor == null) continue;
                 if (anchor.onChange != null)
@@ -249,6 +250,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
                     anchor.onChange.RemoveListener(parseAnchorAction);
                 }
             }
+            listenedAnchors.Clear();
         }
 
         protected void OnTransformParentChanged()
@@ -681,6 +683,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         }
 
         private UIContentAnchor parsedAnchorContent;
+        private readonly List<UIContentAnchor> listenedAnchors = new List<UIContentAnchor>();
         private UnityAction<object,  UIContentAnchor> parseAnchorAction;
 
         public void OnAnchorChanged(object anchor, UIContentAnchor content)
