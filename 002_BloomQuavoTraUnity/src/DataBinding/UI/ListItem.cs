@@ -54,7 +54,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 
 			// The clones share the template's toggle group, kept here so callers can ensure a
 			// valid state.
-			var toggle = itemTemplate.GetComponentInChildren<Toggle>();
+			var toggle = itemTemplate != null ? itemTemplate.GetComponentInChildren<Toggle>() : null;
 			if (toggle != null)
 			{
 				toggleGroup = toggle.group;

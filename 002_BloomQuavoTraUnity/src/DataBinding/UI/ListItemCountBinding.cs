@@ -62,7 +62,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 
 			Items = new List<GameObject>();
 
-			var toggle = itemTemplate.GetComponentInChildren<Toggle>();
+			var toggle = itemTemplate != null ? itemTemplate.GetComponentInChildren<Toggle>() : null;
 			if (toggle != null)
 			{
 				toggleGroup = toggle.group;
