@@ -41,7 +41,8 @@ namespace Bloom.QuavoTra.Unity
             var handler = UnityEngine.AddressableAssets.Addressables.CheckForCatalogUpdates(false);
             yield return handler;
 
-            var catalogs = handler.Result;
+            // A failed check (e.g. offline) has no result and counts as no changed catalog.
+            var catalogs = handler.Status == AsyncOperationStatus.Succeeded ? handler.Result : new List<string>();
             Debug.Log(string.Format("need update catalog:{0}", catalogs.Count));
             foreach (var c in catalogs)
                 Debug.Log(c);
@@ -52,11 +53,15 @@ namespace Bloom.QuavoTra.Unity
                 yield return updateHandle;
 
                 // Keys from every updated catalog are gathered so one download covers them all.
-                foreach (var c in updateHandle.Result)
+                if (updateHandle.Status == AsyncOperationStatus.Succeeded)
                 {
-                    foreach (var key in c.Keys)
-                        NeedUpdateAssetKeys.Add(key);
+                    foreach (var c in updateHandle.Result)
+                    {
+                        foreach (var key in c.Keys)
+                            NeedUpdateAssetKeys.Add(key);
+                    }
                 }
+                UnityEngine.AddressableAssets.Addressables.Release(updateHandle);
             }
 
             UnityEngine.AddressableAssets.Addressables.Release(handler);
@@ -67,6 +72,7 @@ namespace Bloom.QuavoTra.Unity
             var sizeHandle = UnityEngine.AddressableAssets.Addressables.GetDownloadSizeAsync(keys);
             yield return sizeHandle;
 
+            var downloaded = true;
             if (sizeHandle.Result > 0)
             {
                 var downloadHandle = UnityEngine.AddressableAssets.Addressables.DownloadDependenciesAsync(keys, UnityEngine.AddressableAssets.Addressables.MergeMode.Union, false);
@@ -77,10 +83,15 @@ namespace Bloom.QuavoTra.Unity
                     UpdatingProgress = download_progress * 0.9f;
                     yield return download_progress;
                 }
+                downloaded = downloadHandle.Status == AsyncOperationStatus.Succeeded;
+                UnityEngine.AddressableAssets.Addressables.Release(downloadHandle);
             }
+            UnityEngine.AddressableAssets.Addressables.Release(sizeHandle);
 
-            // Cleared so the next check starts from an empty key list.
-            NeedUpdateAssetKeys.Clear();
+            // Cleared so the next check starts from an empty key list; kept after a failed or
+            // interrupted download, so the next check downloads them.
+            if (downloaded)
+                NeedUpdateAssetKeys.Clear();
             UpdatingProgress = 1;
         }
     }
