@@ -19,24 +19,31 @@ namespace Bloom.QuavoTra.Unity
 
         public void Process()
         {
-            // Static, so every sync_time shares one handler and the latest time.
+            // Static, so every sync_time shares one handler and the latest times.
             syncedTime = Time.unscaledTime;
+            serverTime = time;
             // Stored in milliseconds as an int, e.g. 12.5 s → 12500.
             Singleton<DBase>.Instance.Set(new string[] { "System", "SyncTime" }, (int)(Time.unscaledTime * 1000f));
 
             Action processFunc = ProcessTimeMessage;
             Singleton<ThreadManager>.Instance.UnregisterUpdateFromMain(processFunc);
             Singleton<ThreadManager>.Instance.RegisterUpdateOnMain(processFunc);
-            Application.quitting += () =>
-            {
-                Singleton<ThreadManager>.Instance.UnregisterUpdateFromMain(processFunc);
-            };
+            Application.quitting -= UnregisterOnQuitting;
+            Application.quitting += UnregisterOnQuitting;
         }
 
         private static float syncedTime;
+        private static double serverTime;
         static void ProcessTimeMessage()
         {
-            Game.ProcessTimeMessage(Time.unscaledTime - syncedTime);
+            // Time messages are stamped with the server's clock: its time at the latest sync plus
+            // the local time passed since.
+            Game.ProcessTimeMessage((float)(serverTime + Time.unscaledTime - syncedTime));
+        }
+
+        static void UnregisterOnQuitting()
+        {
+            Singleton<ThreadManager>.Instance.UnregisterUpdateFromMain(ProcessTimeMessage);
         }
     }
 }

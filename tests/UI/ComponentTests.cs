@@ -216,8 +216,9 @@ namespace Tests.UI
             {
                 new Bloom.QuavoTra.Unity.SyncServerTime { time = 1 }.Process();
                 Player.Frames(10, 0.1f);
-                new Bloom.QuavoTra.Unity.SyncServerTime { time = 2 }.Process();
-                var message = MessagePackSerializer.Serialize(0.5f)
+                // Time messages are stamped with the server's clock, here 5 at the latest sync.
+                new Bloom.QuavoTra.Unity.SyncServerTime { time = 5 }.Process();
+                var message = MessagePackSerializer.Serialize(5.5f)
                     .Concat(MessagePackSerializer.Serialize(new object[] { "show_tip_code", new object[] { "timed", new Dictionary<string, object> { ["text"] = "late" } } }))
                     .ToArray();
                 OnlineServer.Game.ProcessMessage("time_msg", message);
