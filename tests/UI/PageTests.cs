@@ -56,10 +56,14 @@ namespace Tests.UI
             Page("c", UIPage.OverlayMode.None);
             Catalog.Catalog.Add("d", Make("d"), "ui");
             var open = UIManager.Instance.Open("a");
+            // Opened twice while loading, e.g. a double click: one instance.
+            var again = UIManager.Instance.Open("a");
             Player.Frames(5);
             Assert.False(open.IsCompleted);
             var canvas = Make("Canvas", null, typeof(RectTransform), typeof(Canvas));
             Run(open);
+            Run(again);
+            Assert.Equal(1, canvas.transform.childCount);
             var a = Opened(canvas, "a");
             Assert.True(a.activeSelf);
             Run(UIManager.Instance.Open("b"));

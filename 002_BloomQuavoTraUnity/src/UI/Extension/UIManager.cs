@@ -26,6 +26,7 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
             overridePageNames = new Dictionary<string, string>();
             openPages = new List<UIPage>();
             openActions = new Dictionary<string, Dictionary<string, List<IOpenAction>>>();
+            loadingPages = new Dictionary<string, Task<GameObject>>();
         }
 
         protected void Awake()
@@ -107,7 +108,14 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
                     await Task.Yield();
                 }
 
-                var instance = await Addressables.InstantiateAsync(pageName, UIRoot, false, new[] { "page", "ui" });
+                // An Open of a page that is still loading waits for the same instance.
+                if (!loadingPages.TryGetValue(pageName, out var loading))
+                {
+                    loading = Addressables.InstantiateAsync(pageName, UIRoot, false, new[] { "page", "ui" });
+                    loadingPages.Add(pageName, loading);
+                }
+                var instance = await loading;
+                loadingPages.Remove(pageName);
                 if (instance == null)
                 {
                     Log.Error($"加载 page {pageName} 失败 ！");
@@ -118,7 +126,7 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
                 page = instance.GetComponent<UIPage>();
                 // The instance is renamed to pageName so that UIPage.Name matches the key.
                 // HandleOpendPage removes cached pages by that name.
-                allPages.Add(pageName, page);
+                allPages[pageName] = page;
             }
 
             // The previous top page has to be handled before the new page goes to index 0, because
@@ -287,5 +295,6 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
         private Dictionary<string, string> overridePageNames;
         private Dictionary<string, Dictionary<string, List<IOpenAction>>> openActions;
         private Transform _uiRoot;
+        private Dictionary<string, Task<GameObject>> loadingPages;
     }
 }
