@@ -84,7 +84,7 @@ namespace Tests.UI
         [Fact]
         public void PanelsTakeFocusAndAClosedFullPanelGivesItBack()
         {
-            Page("p", UIPage.OverlayMode.Stack, "Main", "Full");
+            Page("p", UIPage.OverlayMode.Stack, "Main", "Full", "Pop");
             var canvas = Make("Canvas", null, typeof(RectTransform), typeof(Canvas));
             var anchor = new object();
             Run(UIManager.Instance.Open("p", "Main", anchor));
@@ -108,6 +108,12 @@ namespace Tests.UI
             Assert.True(main.gameObject.activeSelf);
             Assert.Same(anchor, content);
             Assert.Equal(new[] { "main False", "full True", "full False", "main True" }, focus);
+
+            // The panel given back is closed, then a panel above it: it stays closed.
+            main.gameObject.SetActive(false);
+            Run(UIManager.Instance.Open("p", "Pop"));
+            Panel(page, "Pop").gameObject.SetActive(false);
+            Assert.False(main.gameObject.activeSelf);
         }
 
         [Fact]

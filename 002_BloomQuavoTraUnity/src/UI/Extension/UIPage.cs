@@ -192,6 +192,8 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
                 {
                     if (openedPanels.Contains(panel) || child.gameObject.activeSelf)
                     {
+                        // Back on top, so no longer hidden by a full panel.
+                        openedPanels.Remove(panel);
                         focusPanel = panel;
                         focusPanel.GetFocus();
                         focusPanel.transform.SetSiblingIndex(index);
