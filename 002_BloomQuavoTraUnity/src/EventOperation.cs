@@ -37,6 +37,7 @@ namespace Bloom.QuavoTra.Unity
 
         private UnityEngine.Events.UnityAction clickAction = null;
         private UnityEngine.Events.UnityAction<bool> toggleAction = null;
+        private UI.Extension.UIPanel parentPanel = null;
         private Animator animator = null;
         /// <summary>
         /// Set after OnAnimationStopped has run, so it fires once per stop and not every frame
@@ -162,6 +163,17 @@ namespace Bloom.QuavoTra.Unity
             }
         }
 
+        /// <summary>
+        /// The parent panel outlives this component, so its listener is taken off here.
+        /// </summary>
+        protected virtual void OnDestroy()
+        {
+            if (parentPanel != null)
+            {
+                parentPanel.onFocusChange.RemoveListener(OnPanelFocusChange);
+            }
+        }
+
         protected virtual void OnApplicationQuit()
         {
             if (RunOn.HasFlag(RunEvent.OnGameStopped))
@@ -212,6 +224,11 @@ namespace Bloom.QuavoTra.Unity
                 }
             }
 
+            if (parentPanel != null)
+            {
+                parentPanel.onFocusChange.RemoveListener(OnPanelFocusChange);
+                parentPanel = null;
+            }
             if (RunOn.HasFlag(RunEvent.OnPanelActive) || RunOn.HasFlag(RunEvent.OnPanelDeactive))
             {
                 var panel = GetComponentInParent<UI.Extension.UIPanel>();
@@ -220,6 +237,7 @@ namespace Bloom.QuavoTra.Unity
                     // Only the nearest parent UIPanel is watched; with none, panel flags never
                     // fire.
                     panel.onFocusChange.AddListener(OnPanelFocusChange);
+                    parentPanel = panel;
                 }
             }
 

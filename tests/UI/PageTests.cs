@@ -227,6 +227,11 @@ namespace Tests.UI
             panel.GetFocus();
             panel.LostFocus();
             Assert.Equal(3, counter.Count);
+            // Destroyed while its panel lives on: the panel calls it no more.
+            UnityEngine.Object.Destroy(action);
+            Player.Frame();
+            panel.GetFocus();
+            Assert.Equal(3, counter.Count);
         }
     }
 }

@@ -67,8 +67,9 @@ namespace Bloom.QuavoTra.Unity
       }
     }
 
-    protected void OnDestroy()
+    protected override void OnDestroy()
     {
+      base.OnDestroy();
       operation = null;
       scriptEnv?.Dispose();
     }
