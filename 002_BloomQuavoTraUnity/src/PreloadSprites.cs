@@ -17,13 +17,18 @@ namespace Bloom.QuavoTra.Unity
             // If the component or its GameObject was disabled before loading finished, OnDisable
             // saw no assets, so they are released here.
             if (!isActiveAndEnabled)
+            {
                 Addressables.Release(loadedAssets);
+                loadedAssets = null;
+            }
         }
 
         protected void OnDisable()
         {
             if (loadedAssets == null || loadedAssets.Count <= 0) return;
             Addressables.Release(loadedAssets);
+            // Forgotten once released, so a disable before the next load ends releases nothing.
+            loadedAssets = null;
         }
     }
 

@@ -67,11 +67,13 @@ namespace Tests.UI
             Assert.Equal(1, Catalog.Catalog.LoadCount(sword));
             go.SetActive(false);
             Assert.Equal(0, Catalog.Catalog.LoadCount(sword));
-            // Deactivated while loading: released when the load ends.
+            // Deactivated while loading: released when the load ends, and the list released before
+            // is not released again (another holder keeps its load).
+            Run(Addressables.LoadAssetAsync<Sprite>("sword"));
             go.SetActive(true);
             go.SetActive(false);
             Player.Frames(5);
-            Assert.Equal(0, Catalog.Catalog.LoadCount(sword));
+            Assert.Equal(1, Catalog.Catalog.LoadCount(sword));
         }
     }
 }
