@@ -28,7 +28,7 @@ namespace Bloom.QuavoTra.Unity
         public void SetMatchTarget(Transform transform)
         {
             SetMatchTarget(base.transform.parent.InverseTransformPoint(transform.position),
-                base.transform.parent.InverseTransformDirection(transform.eulerAngles));
+                (Quaternion.Inverse(base.transform.parent.rotation) * transform.rotation).eulerAngles);
         }
 
         public void SetMatchTarget(Vector3 matchPosition, Vector3 matchRotation)
@@ -47,14 +47,14 @@ namespace Bloom.QuavoTra.Unity
         private void Awake()
         {
             originPosition = base.transform.localPosition;
-            originRotation = base.transform.eulerAngles;
+            originRotation = base.transform.localEulerAngles;
         }
 
         private void OnEnable()
         {
             // Captured on every enable; target deltas are measured from this pose.
             startPosition = base.transform.localPosition;
-            startRotation = base.transform.eulerAngles;
+            startRotation = base.transform.localEulerAngles;
             if (hasTarget)
             {
                 Calc();
@@ -77,7 +77,7 @@ namespace Bloom.QuavoTra.Unity
             keyPosition.Play(0, 0, 0);
             keyPosition.Update(0);
             originPosition = base.transform.localPosition;
-            originRotation = base.transform.eulerAngles;
+            originRotation = base.transform.localEulerAngles;
             var keyPositionF = Vector3.zero;
             var keyPositionF2 = Vector3.zero;
             keyPosition.Play(0, 0, PositionKeyFrames.x);
@@ -103,21 +103,21 @@ namespace Bloom.QuavoTra.Unity
                 keyPosition.Update(0);
             }
 
-            keyPositionF2.x = base.transform.eulerAngles.x;
+            keyPositionF2.x = base.transform.localEulerAngles.x;
             if (RoationKeyFrames.y != RoationKeyFrames.x)
             {
                 keyPosition.Play(0, 0, RoationKeyFrames.y);
                 keyPosition.Update(0);
             }
 
-            keyPositionF2.y = base.transform.eulerAngles.y;
+            keyPositionF2.y = base.transform.localEulerAngles.y;
             if (RoationKeyFrames.z != RoationKeyFrames.y)
             {
                 keyPosition.Play(0, 0, RoationKeyFrames.z);
                 keyPosition.Update(0);
             }
 
-            keyPositionF2.z = base.transform.eulerAngles.z;
+            keyPositionF2.z = base.transform.localEulerAngles.z;
             // Return the Animator to where it was so playback continues unchanged.
             keyPosition.Play(0, 0, normalizedTime);
             keyPosition.Update(0);
@@ -159,7 +159,7 @@ namespace Bloom.QuavoTra.Unity
                 base.transform.localPosition = targetPosition;
             }
 
-            var euler = base.transform.eulerAngles - originRotation;
+            var euler = base.transform.localEulerAngles - originRotation;
 
             if (!float.IsInfinity(rotateScale) && !float.IsNaN(rotateScale))
             {

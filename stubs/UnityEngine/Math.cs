@@ -194,6 +194,9 @@ namespace UnityEngine
 
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
 
+        /// <summary>The opposite rotation of a unit quaternion.</summary>
+        public static Quaternion Inverse(Quaternion rotation) => new Quaternion(-rotation.x, -rotation.y, -rotation.z, rotation.w);
+
         static Quaternion AxisAngle(float ax, float ay, float az, float degrees)
         {
             var half = degrees * Mathf.Deg2Rad * 0.5f;

@@ -58,18 +58,22 @@ namespace Tests.UI
         }
 
         // D18: the rotation follows the offset from the clip's first pose, as the position does, so
-        // the object does not jump when the clip starts.
+        // the object does not jump when the clip starts. Rotations are local, under a rotated parent.
         [Fact]
         public void MatchTargetStretchesTheClipOntoTheTarget()
         {
             var root = Make("Root");
+            root.transform.localEulerAngles = new Vector3(0, 0, 30);
+            var spot = Make("Spot", root.transform);
+            spot.transform.localPosition = new Vector3(6, 0, 0);
+            spot.transform.localEulerAngles = new Vector3(0, 0, 100);
             var go = Make("Jumper", root.transform);
             go.transform.localEulerAngles = new Vector3(0, 0, 10);
             var clip = go.AddComponent<Animator>().AddState("Jump", 1);
             clip.SetCurve("", typeof(Transform), "localPosition.x", new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 2)));
             clip.SetCurve("", typeof(Transform), "localEulerAngles.z", new AnimationCurve(new Keyframe(0, 10), new Keyframe(1, 40)));
             var match = go.AddComponent<SimpleMatchTarget>();
-            match.SetMatchTarget(new Vector3(6, 0, 0), new Vector3(0, 0, 100));
+            match.SetMatchTarget(spot.transform);
             Player.Frame(0.5f);
             Assert.Equal(3f, go.transform.localPosition.x, 3);
             Assert.Equal(55f, go.transform.localEulerAngles.z, 2);
