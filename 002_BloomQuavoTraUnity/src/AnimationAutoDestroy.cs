@@ -19,6 +19,8 @@ namespace Bloom.QuavoTra.Unity
             // Animation clip.
             if (TryGetComponent(out Animator animtor))
             {
+                // Evaluated first: before its first update an Animator reports no current clip.
+                animtor.Update(0);
                 playingClip = animtor.GetCurrentAnimatorClipInfo(0)[0].clip;
             }
             
