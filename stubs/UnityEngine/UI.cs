@@ -131,6 +131,7 @@ namespace UnityEngine.UI
 
         /// <summary>The callback runs whenever the text changes.</summary>
         public void RegisterDirtyLayoutCallback(UnityAction action) => onDirtyLayout += action;
+        public void UnregisterDirtyLayoutCallback(UnityAction action) => onDirtyLayout -= action;
 
         public void CalculateLayoutInputHorizontal() { }
         public void CalculateLayoutInputVertical() { }

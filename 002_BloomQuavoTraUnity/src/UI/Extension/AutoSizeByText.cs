@@ -50,8 +50,15 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
 
         protected override void OnDisable()
         {
-            base.OnEnable();
+            base.OnDisable();
             m_Tracker.Clear();
+        }
+
+        protected override void OnDestroy()
+        {
+            if (TextRect != null)
+                TextRect.GetComponent<Text>().UnregisterDirtyLayoutCallback(SetDirty);
+            base.OnDestroy();
         }
 
         private void HandleSelfFittingAlongAxis(int axis)
