@@ -44,8 +44,7 @@ namespace Bloom.QuavoTra.Unity
             end
 
             local gameObject = getfenv(2).gameObject
-            while gameObject and gameObject.transform.parent do
-                gameObject = gameObject.transform.parent.gameObject
+            while gameObject do
                 local bc = gameObject:GetComponentInParent(BCType)
                 if bc then
                     gameObject = bc.gameObject
@@ -54,6 +53,7 @@ namespace Bloom.QuavoTra.Unity
                     if depth > 0 then
                         return gameObject:GetBindContextLuaTable(depth)
                     end
+                    gameObject = gameObject.transform.parent and gameObject.transform.parent.gameObject
                 else
                     gameObject = nil
                 end
