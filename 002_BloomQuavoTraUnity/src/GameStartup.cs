@@ -19,6 +19,8 @@ namespace Bloom.QuavoTra.Unity
         [SerializeField]
         public string Account;
         [SerializeField]
+        public string PasswordMD5;
+        [SerializeField]
         public string Version;
         [SerializeField]
         public string DeviceUid;
@@ -32,6 +34,7 @@ namespace Bloom.QuavoTra.Unity
             Singleton<Gameplay.Gameplay>.RegisterInstanceType<GameplayOnline>();
             var game = (GameplayOnline)Gameplay.Gameplay.Instance;
             game.Account = Account;
+            game.PasswordMD5 = PasswordMD5;
             game.Version = Version;
             game.DeviceUid = DeviceUid;
             game.SetOnlineServer(Host, Port);
