@@ -60,6 +60,13 @@ namespace Bloom.QuavoTra.Tests
             c.Send(Peer.Msg("[\"up\",2]"));
             Assert.Equal("[\"up\",1]", Peer.Json(peer.Next()));
             Assert.Equal("[\"up\",2]", Peer.Json(peer.Next()));
+            // Over 4 MB arrives while no frame runs: the client stops reading until frames run.
+            var big = new string('q', 60000);
+            var burst = System.Threading.Tasks.Task.Run(() => { for (int i = 0; i < 80; i++) peer.Send($"[{i},\"{big}\"]"); });
+            System.Threading.Thread.Sleep(500);
+            Assert.True(Frames.Pump(() => c.Got.Count == 83 || c.Errors.Count > 0, 10000));
+            Assert.True(burst.Wait(3000));
+            Assert.Equal(Enumerable.Range(0, 80).Select(i => $"[{i},\"{big}\"]"), c.Got.Skip(3));
             Assert.Empty(c.Errors);
             c.C.Close();
             Assert.True(Frames.Pump(() => peer.Eof));

@@ -229,6 +229,8 @@ namespace Bloom.QuavoTra.Network
         SocketAsyncEventArgs connSAEA;
         SocketAsyncEventArgs recvSAEA;
         SocketAsyncEventArgs sendSAEA;
+        // The receive args whose chunk did not fit the receive buffer; main thread only.
+        SocketAsyncEventArgs recvHeld;
 
         // 接收到的消息的缓冲区
         RingBuffer recvCache;
@@ -497,6 +499,13 @@ namespace Bloom.QuavoTra.Network
                     currentMessage.Reset();
                 }
             }
+            // A chunk held back by a full buffer goes in now that frames are read, and receiving
+            // goes on.
+            if (recvHeld == recvSAEA && state == ConnectionState.Connected)
+            {
+                recvHeld = null;
+                OnRecvCompleted(recvSAEA.UserToken, recvSAEA);
+            }
             // 一帧一次
             PostFrameMessages?.SafeInvoke();
         }
@@ -610,8 +619,8 @@ namespace Bloom.QuavoTra.Network
                 var buf = saea.Buffer;
                 lock (recvCache)
                 {
-                    // When the buffer is full, the chunk is dropped and the buffer is not reset,
-                    // so the stream loses bytes.
+                    // When the buffer is full, the chunk stays in the args and nothing more is
+                    // received until the main thread has read frames out and takes it again.
                     if (recvCache.Space >= len)
                     {
                         var memory = recvCache.GetSpan(len);
@@ -621,7 +630,9 @@ namespace Bloom.QuavoTra.Network
                     }
                     else
                     {
-                        Log.Warning("Network", "Receive cache is full, drop received data {0} bytes)", len);
+                        Log.Warning("Network", "Receive cache is full, hold received data {0} bytes)", len);
+                        ThreadManager.Instance.EnqueueOnMainThread(() => recvHeld = saea);
+                        return;
                     }
                 }
 
