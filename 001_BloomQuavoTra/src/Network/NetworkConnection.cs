@@ -642,7 +642,8 @@ namespace Bloom.QuavoTra.Network
             }
             catch (Exception e)
             {
-                HandleException(e);
+                // May run on an I/O thread, so the teardown is handed to the main thread.
+                ThreadManager.Instance.EnqueueOnMainThread(() => HandleException(e));
             }
         }
 
@@ -685,7 +686,8 @@ namespace Bloom.QuavoTra.Network
             }
             catch (Exception e)
             {
-                HandleException(e);
+                // May run on an I/O thread, so the teardown is handed to the main thread.
+                ThreadManager.Instance.EnqueueOnMainThread(() => HandleException(e));
             }
         }
 
