@@ -663,7 +663,16 @@ namespace Bloom.QuavoTra.Network
                 // unsent or queued.
                 bool more;
                 lock (sendCache) more = sendCache.Available > 0;
-                if (remain == 0 && !more)
+                // A failed send is handed to the main thread; its Dispose wakes this thread once
+                // the state has left Connected, and the thread stops below.
+                var error = saea.SocketError;
+                if (error != SocketError.Success)
+                {
+                    ThreadManager.Instance.EnqueueOnMainThread(() => HandleError(error));
+                    while (state == ConnectionState.Connected)
+                        sendSignal.WaitOne();
+                }
+                else if (remain == 0 && !more)
                     sendSignal.WaitOne();
                 if (saea == null)
                     return;
