@@ -27,10 +27,10 @@ namespace Bloom.QuavoTra.Gameplay
                 return true;
             }
 
-            if (requestAsyncOperations.TryGetValue(name, out var aciton2)) {
+            if (requestAsyncOperations.TryGetValue(name, out var asyncOperation)) {
                 // If the delegate throws before returning a task, SafeInvoke gives a null task,
                 // and the operation reports false.
-                return await (aciton2.SafeInvoke() ?? Task.FromResult(false));
+                return await (asyncOperation.SafeInvoke() ?? Task.FromResult(false));
             }
 
             return false;
