@@ -400,11 +400,11 @@ namespace Bloom.QuavoTra.Gameplay
             int size = (int)reader.Consumed;
             // A rented block may be bigger than asked for. Handlers read the full Memory, and
             // MessagePack stops at the message end.
-            var covy = MemoryPool<byte>.Shared.Rent(size - offset);
-            data.Slice(offset, size - offset).CopyTo(covy.Memory);
+            var copy = MemoryPool<byte>.Shared.Rent(size - offset);
+            data.Slice(offset, size - offset).CopyTo(copy.Memory);
             if (!timeMessages.ContainsKey(time))
                 timeMessages.Add(time, new List<IMemoryOwner<byte>>());
-            timeMessages[time].Add(covy);
+            timeMessages[time].Add(copy);
         }
 
         private void OnBatchMessageProcess(Memory<byte> data) {
@@ -546,10 +546,10 @@ namespace Bloom.QuavoTra.Gameplay
             var t = typeof(T);
             if (!RequestNames.ContainsKey(t))
             {
-                var atrr = Attribute.GetCustomAttribute(t, typeof(MessageNameAttribute));
-                if (atrr == null)
+                var attribute = Attribute.GetCustomAttribute(t, typeof(MessageNameAttribute));
+                if (attribute == null)
                     return null;
-                RequestNames.Add(t, (atrr as MessageNameAttribute).Name);
+                RequestNames.Add(t, (attribute as MessageNameAttribute).Name);
             }
             return RequestNames[t];
         }
