@@ -38,7 +38,7 @@ namespace Bloom.QuavoTra.Gameplay
                 return;
             }
             // Map-valued properties set each sub-key; scalar properties use an empty key.
-            if ((object)obj is IUpdatableObject uo)
+            if (obj is IUpdatableObject uo)
             {
                 for (int i = 0; i < propCnt; ++i)
                 {

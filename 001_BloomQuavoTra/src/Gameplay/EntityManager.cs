@@ -44,9 +44,9 @@ namespace Bloom.QuavoTra.Gameplay
             ClassID = classID;
             RID = rid;
             // Any updatable fields are cleared before the entity is filed under the new RID.
-            if (this is IUpdatableObject)
+            if (this is IUpdatableObject updatable)
             {
-                (this as IUpdatableObject).ClearField(null);
+                updatable.ClearField(null);
             }
 
             EntityManager.Instance.Evolve(this, oldRID);

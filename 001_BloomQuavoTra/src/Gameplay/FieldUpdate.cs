@@ -11,7 +11,7 @@ namespace Bloom.QuavoTra.Gameplay
             MessagePackReader reader = new MessagePackReader(data);
             reader.ReadArrayHeader();
             var rid = reader.ReadString();
-            IUpdatableObject obj = (object)Singleton<EntityManager>.Instance.GetObjectByRID(rid) as IUpdatableObject;
+            IUpdatableObject obj = Singleton<EntityManager>.Instance.GetObjectByRID(rid) as IUpdatableObject;
             if (obj == null)
             {
                 Log.Warning("EntityInit", "Try to init a not updatable object: {0}", rid);
