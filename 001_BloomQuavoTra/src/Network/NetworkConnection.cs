@@ -265,7 +265,7 @@ namespace Bloom.QuavoTra.Network
         /// Static, so header decoding is shared by all connections; it is only used from
         /// HandleRecvMessage on the main thread.
         /// </summary>
-        static byte[] messageHeaderData = new byte[2 + 4 + 4];
+        static byte[] messageHeaderData = new byte[Message.HeadSize];
 
         /// <summary>
         /// Init must run before ConnectServer; the handlers and buffers are created here.
@@ -403,8 +403,7 @@ namespace Bloom.QuavoTra.Network
                 EndianBitConverter.BigEndian.ConvertToBytes(dataMem, MAGIC_HEADER);
                 // Timestamp is always sent as 0.
                 EndianBitConverter.BigEndian.ConvertToBytes(dataMem.Slice(2), 0);
-                // Advances by 10, which is Message.HeadSize.
-                sendCache.Advance(10);
+                sendCache.Advance(Message.HeadSize);
 
                 var lastLen = sendCache.Available;
                 serialize.Invoke(sendCache, data);
