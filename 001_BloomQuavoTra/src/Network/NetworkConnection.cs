@@ -456,10 +456,10 @@ namespace Bloom.QuavoTra.Network
             var buffer = sendSAEA.Buffer;
             lock (sendCache)
             {
-                var lenTS = sendCache.TransferTo(buffer);
+                var written = sendCache.TransferTo(buffer);
                 // The first chunk is at most the 16k send buffer; the rest goes out from
                 // OnSendCompleted.
-                sendSAEA.SetBuffer(0, lenTS);
+                sendSAEA.SetBuffer(0, written);
             }
             if (!conn.SendAsync(sendSAEA))
                 ThreadPool.QueueUserWorkItem(_ => OnSendCompleted(conn, sendSAEA));
@@ -685,8 +685,8 @@ namespace Bloom.QuavoTra.Network
                 lock (sendCache)
                 {
                     // New data goes after the unsent bytes, up to the 16k buffer.
-                    var writen = sendCache.TransferTo(new Span<byte>(buf, remain, buf.Length - remain));
-                    saea.SetBuffer(0, writen + remain);
+                    var written = sendCache.TransferTo(new Span<byte>(buf, remain, buf.Length - remain));
+                    saea.SetBuffer(0, written + remain);
                 }
 
                 if (!conn.SendAsync(saea))
