@@ -14,7 +14,7 @@ namespace Bloom.QuavoTra.Network
         /// </summary>
         static readonly List<IAsyncResult> resolvedDNS = new List<IAsyncResult>(3);
 
-        public static IPAddress LastResolvedIPAdress { get; private set; }
+        public static IPAddress LastResolvedIPAddress { get; private set; }
 
         /// <summary>
         /// 将域名解析为IP地址（异步调用）。
@@ -36,7 +36,7 @@ namespace Bloom.QuavoTra.Network
         {
             // Shared by all callers, so the callback must read it before another resolve
             // completes.
-            LastResolvedIPAdress = result;
+            LastResolvedIPAddress = result;
             callback.SafeInvoke();
         }
 

@@ -350,14 +350,14 @@ namespace Bloom.QuavoTra.Network
             state = ConnectionState.Connecting;
             DNS.ResolveHost(Host, () =>
             {
-                if (DNS.LastResolvedIPAdress == null)
+                if (DNS.LastResolvedIPAddress == null)
                 {
                     HandleError(SocketError.HostNotFound);
                     return;
                 }
 
                 // 创建客户端套接字并连接到远程端点
-                IPAddress ip = DNS.LastResolvedIPAdress;
+                IPAddress ip = DNS.LastResolvedIPAddress;
                 // Matches the resolved address family so IPv4 and IPv6 both work.
                 Socket conn = new Socket(ip.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 // Every later stage reads the socket from here.
