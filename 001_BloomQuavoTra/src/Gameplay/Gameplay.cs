@@ -87,7 +87,7 @@ namespace Bloom.QuavoTra.Gameplay
         /// </summary>
         public string PasswordMD5 = string.Empty;
         private string token = null;
-        private bool logined = false;
+        private bool loggedIn = false;
         private bool retryLoginGame = false;
 
         public GameplayOnline()
@@ -122,7 +122,7 @@ namespace Bloom.QuavoTra.Gameplay
 
         public override void Shutdown()
         {
-            this.logined = false;
+            this.loggedIn = false;
             this.token = null;
             Singleton<ThreadManager>.Instance.UnregisterUpdateFromMain(Update);
             OnlineServer.Game.OnOpen -= StartLoginGame;
@@ -146,14 +146,14 @@ namespace Bloom.QuavoTra.Gameplay
         void OnGameServerClose()
         {
             this.FireGetPending();
-            this.logined = false;
+            this.loggedIn = false;
             this.token = null;
         }
 
         void OnGameServerError()
         {
             this.FireGetPending();
-            this.logined = false;
+            this.loggedIn = false;
             this.token = null;
         }
 
@@ -165,7 +165,7 @@ namespace Bloom.QuavoTra.Gameplay
         {
             // Cleared first so one timeout causes exactly one retry attempt.
             this.retryLoginGame = false;
-            if (this.logined)
+            if (this.loggedIn)
                 return;
 
             if (string.IsNullOrEmpty(this.token))
@@ -186,7 +186,7 @@ namespace Bloom.QuavoTra.Gameplay
         {
             if (reply.Result)
             {
-                this.logined = true;
+                this.loggedIn = true;
                 this.FireGetReady();
             }
             else
