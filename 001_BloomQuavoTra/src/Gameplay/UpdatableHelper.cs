@@ -162,7 +162,7 @@ namespace Bloom.QuavoTra.Gameplay
             throw new Exception($"Type {type} is an unregister IUpdatableObject type");
         }
 
-        private sealed class _PData
+        private sealed class _FieldUpdated
         {
             public event Action On;
 
@@ -178,11 +178,11 @@ namespace Bloom.QuavoTra.Gameplay
         /// Weak table per field name, so listeners do not keep entities alive; entries vanish when
         /// the entity is collected.
         /// </summary>
-        private static Dictionary<string, ConditionalWeakTable<IUpdatableObject, _PData>> data = new Dictionary<string, ConditionalWeakTable<IUpdatableObject, _PData>>();
+        private static Dictionary<string, ConditionalWeakTable<IUpdatableObject, _FieldUpdated>> data = new Dictionary<string, ConditionalWeakTable<IUpdatableObject, _FieldUpdated>>();
 
-        private static _PData GetUpdateAction(IUpdatableObject target, ConditionalWeakTable<IUpdatableObject, _PData> table)
+        private static _FieldUpdated GetUpdateAction(IUpdatableObject target, ConditionalWeakTable<IUpdatableObject, _FieldUpdated> table)
         {
-            return table.GetValue(target, i => new _PData());
+            return table.GetValue(target, i => new _FieldUpdated());
         }
 
         /// <summary>
@@ -192,7 +192,7 @@ namespace Bloom.QuavoTra.Gameplay
         {
             if (!data.TryGetValue(field, out var updateTable))
             {
-                updateTable = new ConditionalWeakTable<IUpdatableObject, _PData>();
+                updateTable = new ConditionalWeakTable<IUpdatableObject, _FieldUpdated>();
                 data.Add(field, updateTable);
             }
             GetUpdateAction(target, updateTable).On += callback;
