@@ -115,7 +115,7 @@ namespace Bloom.QuavoTra.Common
             public abstract class NodeData
             {
                 public TreeNode Node { get; set; }
-                protected bool commited { get; private set; }
+                protected bool committed { get; private set; }
 
                 //================ Abstract ================
                 public abstract bool IsIndependent { get; }
@@ -149,17 +149,17 @@ namespace Bloom.QuavoTra.Common
                 }
                 public virtual void Retain()
                 {
-                    commited = false;
+                    committed = false;
                 }
 
                 public virtual void Commit()
                 {
-                    commited = true;
+                    committed = true;
                 }
 
                 public virtual void Stash()
                 {
-                    commited = false;
+                    committed = false;
                 }
 
                 public virtual void PostNodeFirstTimeSubscribe(TreeNode node)
@@ -329,7 +329,7 @@ namespace Bloom.QuavoTra.Common
                         return;
                     var target = GetTargetDescendantNode(node, Node, Target);
                     if (target.SubscribeExistence(descendantSubscription, true, true) == SubscribeResult.Duplicate)
-                        TryCreateDecendantLink(node, target);
+                        TryCreateDescendantLink(node, target);
                 }
 
                 public override void PostNodeLastTimeUnsubscribe(TreeNode node)
@@ -497,7 +497,7 @@ namespace Bloom.QuavoTra.Common
                 private void OnTargetDescendantExistenceChanged(DataExistence exist)
                 {
                     if (exist == DataExistence.Created)
-                        TryCreateDecendantLink(Node, Target);
+                        TryCreateDescendantLink(Node, Target);
                 }
 
                 /// <summary>
@@ -506,7 +506,7 @@ namespace Bloom.QuavoTra.Common
                 /// sides. Returns whether any link was made. The keys are copied first because
                 /// linking can change the child dictionary.
                 /// </summary>
-                private bool TryCreateDecendantLink(TreeNode node, TreeNode target)
+                private bool TryCreateDescendantLink(TreeNode node, TreeNode target)
                 {
                     if (node.data == null && target.HasData && node.HasSubscribe(SubscribeType.Self))
                     {
@@ -525,7 +525,7 @@ namespace Bloom.QuavoTra.Common
                         {
                             var cn = node.QueryNode(key, false);
                             var ct = target.QueryNode(key, false);
-                            if (ct != null && cn != null && TryCreateDecendantLink(cn, ct))
+                            if (ct != null && cn != null && TryCreateDescendantLink(cn, ct))
                                 result = true;
                         }
                     }
@@ -581,17 +581,17 @@ namespace Bloom.QuavoTra.Common
 
                 /// <summary>
                 /// Maps a descendant of `ancestor` to the node at the same relative path under
-                /// `targetAncenstor`, creating nodes along the way. Example: node a.b.c with
+                /// `targetAncestor`, creating nodes along the way. Example: node a.b.c with
                 /// ancestor a and target x gives x.b.c.
                 /// </summary>
-                private TreeNode GetTargetDescendantNode(TreeNode node, TreeNode ancestor, TreeNode targetAncenstor)
+                private TreeNode GetTargetDescendantNode(TreeNode node, TreeNode ancestor, TreeNode targetAncestor)
                 {
                     var child = node;
                     while (child.parent != ancestor)
                     {
                         child = child.parent;
                     }
-                    var tc = targetAncenstor.QueryNode(child.name, true);
+                    var tc = targetAncestor.QueryNode(child.name, true);
                     if (child == node)
                         return tc;
 
@@ -744,7 +744,7 @@ namespace Bloom.QuavoTra.Common
                 /// </summary>
                 public void Refresh()
                 {
-                    if (!commited)
+                    if (!committed)
                         return;
                     var target = Target.QueryNode("__list_update", false);
                     target.GetData<int>(out var value);
@@ -2213,11 +2213,11 @@ namespace Bloom.QuavoTra.Common
 
             public ReadOnlySpan<string> Span => new ReadOnlySpan<string>(Array, 0, Length);
 
-            public IteratePath(string[] array, int len, int capcity)
+            public IteratePath(string[] array, int len, int capacity)
             {
                 Array = array;
                 Length = len;
-                Capacity = capcity;
+                Capacity = capacity;
 
                 LockIndex = 0;
                 UnlockIndex = 0;
