@@ -455,8 +455,7 @@ namespace Bloom.QuavoTra.Common
                         // Updated for the linking node too.
                         if (!CachedNodeData.ContainsKey(Node))
                         {
-                            var data = Clone();
-                            CachedNodeData[Node] = data;
+                            CachedNodeData[Node] = Clone();
                         }
                         containsData = Target.HasSelfData;
                         Node.TryPublishData();
@@ -1102,8 +1101,7 @@ namespace Bloom.QuavoTra.Common
             {
                 public static SubscriberExistence Obtain()
                 {
-                    var p = POOL.Request();
-                    return p;
+                    return POOL.Request();
                 }
 
                 public SubscriberExistence()
@@ -1189,8 +1187,7 @@ namespace Bloom.QuavoTra.Common
             {
                 public static SubscriberChildExistence Obtain()
                 {
-                    var p = POOL.Request();
-                    return p;
+                    return POOL.Request();
                 }
 
                 public SubscriberChildExistence()
@@ -2317,8 +2314,7 @@ namespace Bloom.QuavoTra.Common
 
             public static Subscriber<T> Obtain()
             {
-                var p = POOL.Request();
-                return p;
+                return POOL.Request();
             }
 
             public Subscriber()
