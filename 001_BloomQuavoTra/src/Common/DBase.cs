@@ -2688,7 +2688,7 @@ namespace Bloom.QuavoTra.Common
         public virtual void Reset()
         {
             // Rebuilds the same 1024 index strings as the static constructor.
-            for (int i = 0; i < 1024; i++)
+            for (int i = 0; i < INDEX_PATH_COUNT; i++)
                 IndexPathString[i] = i.ToString();
             PathNames = new List<string>();
             SpecialPathNames = new List<string>(MAX_SPECIAL_PATH_COUNT);
