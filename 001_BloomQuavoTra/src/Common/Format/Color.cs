@@ -133,8 +133,7 @@ namespace Bloom.QuavoTra.Common.Format
                 return null;
             }
             // The third section is taken without checking its condition.
-            Section section3 = sections[2];
-            return section3;
+            return sections[2];
         }
     }
 #pragma warning restore 1591
