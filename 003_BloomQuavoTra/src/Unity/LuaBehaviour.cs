@@ -126,12 +126,12 @@ end
       scriptEnv.Get("ondestroy", out luaOnDestroy);
       scriptEnv.Get("onsetvar", out luaOnSetVar);
 
-      var luautdate = scriptEnv.Get<LuaFunction>("update");
-      if (luautdate != null)
+      var luaUpdate = scriptEnv.Get<LuaFunction>("update");
+      if (luaUpdate != null)
       {
         // Update is driven through the coroutine converter, so it may yield across frames;
         // LuaUpdateCallback marks it finished.
-        asyncLuaUpdate = asyncConverter.Invoke(luautdate, LuaUpdateCallback);
+        asyncLuaUpdate = asyncConverter.Invoke(luaUpdate, LuaUpdateCallback);
       }
 
       awake?.Invoke();
