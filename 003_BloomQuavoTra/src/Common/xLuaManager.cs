@@ -48,11 +48,11 @@ namespace Bloom.QuavoTra.Common
             // own table.
             GlobalMetatable.Set("__index", SharedEnv.Global);
 
-            using (var __xtable = NewScriptTable())
+            using (var scriptEnv = NewScriptTable())
             {
                 // Produces a factory. For a given GameObject it returns an __index function that
                 // looks up BindingData live on each access and sends every other key to _G.
-                BindContextCreator = SharedEnv.LoadString<Func<Func<GameObject, LuaFunction>>>(__BindContextCreatorScript__, SourceCode.__FILE_NAME__(), __xtable).Invoke();
+                BindContextCreator = SharedEnv.LoadString<Func<Func<GameObject, LuaFunction>>>(__BindContextCreatorScript__, SourceCode.__FILE_NAME__(), scriptEnv).Invoke();
             }
         }
 
@@ -72,21 +72,21 @@ namespace Bloom.QuavoTra.Common
 
         public void DoScript(string chunk, string filePath, Action<LuaTable> callback = null, object context = null)
         {
-            using (var __xtable = NewScriptTable(context))
+            using (var scriptEnv = NewScriptTable(context))
             {
-                SharedEnv.DoString(chunk, filePath, __xtable);
+                SharedEnv.DoString(chunk, filePath, scriptEnv);
                 // The callback runs before the table is disposed. It must not keep the table after
                 // it returns.
-                callback?.Invoke(__xtable);
+                callback?.Invoke(scriptEnv);
             }
         }
 
         public void DoScript(byte[] chunk, string filePath, Action<LuaTable> callback = null, object context = null)
         {
-            using (var __xtable = NewScriptTable(context))
+            using (var scriptEnv = NewScriptTable(context))
             {
-                SharedEnv.DoString(chunk, filePath, __xtable);
-                callback?.Invoke(__xtable);
+                SharedEnv.DoString(chunk, filePath, scriptEnv);
+                callback?.Invoke(scriptEnv);
             }
         }
 
@@ -131,9 +131,9 @@ namespace Bloom.QuavoTra.Common
         {
             if (env == null)
             {
-                using (var xscriptEnv = NewScriptTable())
+                using (var scriptEnv = NewScriptTable())
                 {
-                    return SharedEnv.LoadString<T>(chunk, filePath, xscriptEnv);
+                    return SharedEnv.LoadString<T>(chunk, filePath, scriptEnv);
                 }
             }
 
@@ -146,9 +146,9 @@ namespace Bloom.QuavoTra.Common
         {
             if (env == null)
             {
-                using (var xscriptEnv = NewScriptTable())
+                using (var scriptEnv = NewScriptTable())
                 {
-                    return SharedEnv.LoadString<T>(chunk, filePath, xscriptEnv);
+                    return SharedEnv.LoadString<T>(chunk, filePath, scriptEnv);
                 }
             }
 
