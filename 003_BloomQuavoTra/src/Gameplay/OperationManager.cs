@@ -14,9 +14,9 @@ namespace Bloom.QuavoTra.Gameplay
         /// <summary>
         /// 加载Lua运营片段到xlua
         /// </summary>
-        public void LoadLuaOperation(string filePath, string name1, byte[] chunk)
+        public void LoadLuaOperation(string filePath, string operationName, byte[] chunk)
         {
-            Log.Info("OperationManager.Lua", "Load lua operation {0}", name1);
+            Log.Info("OperationManager.Lua", "Load lua operation {0}", operationName);
             xLuaManager.Instance.DoScript(chunk, filePath, table => table.ForEach<string, LuaFunction>((name, func) => xLuaManager.Instance.SetGlobal(name, func)), null);
         }
     }
