@@ -106,7 +106,7 @@ namespace Bloom.QuavoTra.Unity
       scriptEnv.Set<string, T>("value", value);
         try
         {
-          ((Action<object>)operation)?.Invoke(value);
+          operation?.Invoke(value);
         }
         catch (Exception ex)
         {
