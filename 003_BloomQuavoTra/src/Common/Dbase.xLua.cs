@@ -242,7 +242,7 @@ end
             return data0.IsLinkTo(data1);
         }
 
-        public void UpdateLink(LuaTable data, string key, LuaTable target, string targetKey = null, bool IsAncesor = true)
+        public void UpdateLink(LuaTable data, string key, LuaTable target, string targetKey = null, bool isAncestor = true)
         {
             if (data == null)
             {
@@ -282,7 +282,7 @@ end
                     targetNode = targetNode.QueryNode(targetKey, true);
             }
 
-            dataNode.SetLink(targetNode, IsAncesor);
+            dataNode.SetLink(targetNode, isAncestor);
         }
 
         public void UpdateList(LuaTable data, string key, LuaTable target, IListFactory factory = null)
