@@ -64,7 +64,7 @@ namespace Bloom.QuavoTra.Common
         /// </summary>
         private void Tick()
         {
-            if ((DateTime.Now - lastTickTime).TotalSeconds < 1)
+            if ((DateTime.Now - lastTickTime).TotalSeconds < LuaBehaviour.GCInterval)
                 return;
             lastTickTime = DateTime.Now;
             SharedEnv.Tick();
