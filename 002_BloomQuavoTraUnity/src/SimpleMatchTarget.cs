@@ -69,59 +69,59 @@ namespace Bloom.QuavoTra.Unity
         /// </summary>
         private void Calc()
         {
-            var keyPosition = gameObject.GetComponent<Animator>();
-            var state = keyPosition.GetCurrentAnimatorStateInfo(0);
+            var animator = gameObject.GetComponent<Animator>();
+            var state = animator.GetCurrentAnimatorStateInfo(0);
             var normalizedTime = state.normalizedTime;
             // Time 0 gives the clip's first pose, which becomes the origin that animated offsets
             // are measured from.
-            keyPosition.Play(0, 0, 0);
-            keyPosition.Update(0);
+            animator.Play(0, 0, 0);
+            animator.Update(0);
             originPosition = base.transform.localPosition;
             originRotation = base.transform.localEulerAngles;
-            var keyPositionF = Vector3.zero;
-            var keyPositionF2 = Vector3.zero;
-            keyPosition.Play(0, 0, PositionKeyFrames.x);
-            keyPosition.Update(0);
-            keyPositionF.x = base.transform.localPosition.x;
+            var keyPosition = Vector3.zero;
+            var keyRotation = Vector3.zero;
+            animator.Play(0, 0, PositionKeyFrames.x);
+            animator.Update(0);
+            keyPosition.x = base.transform.localPosition.x;
             if (PositionKeyFrames.y != PositionKeyFrames.x)
             {
-                keyPosition.Play(0, 0, PositionKeyFrames.y);
-                keyPosition.Update(0);
+                animator.Play(0, 0, PositionKeyFrames.y);
+                animator.Update(0);
             }
 
-            keyPositionF.y = base.transform.localPosition.y;
+            keyPosition.y = base.transform.localPosition.y;
             if (PositionKeyFrames.z != PositionKeyFrames.y)
             {
-                keyPosition.Play(0, 0, PositionKeyFrames.z);
-                keyPosition.Update(0);
+                animator.Play(0, 0, PositionKeyFrames.z);
+                animator.Update(0);
             }
 
-            keyPositionF.z = base.transform.localPosition.z;
+            keyPosition.z = base.transform.localPosition.z;
             if (RoationKeyFrames.x != PositionKeyFrames.z)
             {
-                keyPosition.Play(0, 0, RoationKeyFrames.x);
-                keyPosition.Update(0);
+                animator.Play(0, 0, RoationKeyFrames.x);
+                animator.Update(0);
             }
 
-            keyPositionF2.x = base.transform.localEulerAngles.x;
+            keyRotation.x = base.transform.localEulerAngles.x;
             if (RoationKeyFrames.y != RoationKeyFrames.x)
             {
-                keyPosition.Play(0, 0, RoationKeyFrames.y);
-                keyPosition.Update(0);
+                animator.Play(0, 0, RoationKeyFrames.y);
+                animator.Update(0);
             }
 
-            keyPositionF2.y = base.transform.localEulerAngles.y;
+            keyRotation.y = base.transform.localEulerAngles.y;
             if (RoationKeyFrames.z != RoationKeyFrames.y)
             {
-                keyPosition.Play(0, 0, RoationKeyFrames.z);
-                keyPosition.Update(0);
+                animator.Play(0, 0, RoationKeyFrames.z);
+                animator.Update(0);
             }
 
-            keyPositionF2.z = base.transform.localEulerAngles.z;
+            keyRotation.z = base.transform.localEulerAngles.z;
             // Return the Animator to where it was so playback continues unchanged.
-            keyPosition.Play(0, 0, normalizedTime);
-            keyPosition.Update(0);
-            var positionDelta = keyPositionF - originPosition;
+            animator.Play(0, 0, normalizedTime);
+            animator.Update(0);
+            var positionDelta = keyPosition - originPosition;
             var matchDelta = matchPosition - startPosition;
             // Ratio of wanted travel to clip travel: a clip moving 2 units toward a target 6 units
             // away gives 3. A clip that does not move divides by zero, giving infinity or NaN,
@@ -129,7 +129,7 @@ namespace Bloom.QuavoTra.Unity
             translateScale = Mathf.Sqrt(matchDelta.sqrMagnitude / positionDelta.sqrMagnitude);
             // Turns the clip's direction of travel onto the direction toward the target.
             matchTranslateQ = Quaternion.FromToRotation(positionDelta, matchDelta);
-            var rotationDelta = keyPositionF2 - originRotation;
+            var rotationDelta = keyRotation - originRotation;
             var matchRotationDelta = matchRotation - startRotation;
             rotateScale = Mathf.Sqrt(matchRotationDelta.sqrMagnitude / rotationDelta.sqrMagnitude);
             matchRotateQ = Quaternion.FromToRotation(rotationDelta, matchRotationDelta);
