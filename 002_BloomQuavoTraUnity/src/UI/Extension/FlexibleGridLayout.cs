@@ -231,16 +231,16 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
             // Space left by unused rows or columns, scaled by the table factor to shift the whole
             // block.
             var halfDeltaX = (cellSize.x + spacing.x)* (columns  - actualColumns);
-            var halfDetltaY = (cellSize.y + spacing.y) * (rows - actualRows);
+            var halfDeltaY = (cellSize.y + spacing.y) * (rows - actualRows);
             positionOffset.x += OffsetTableX[(int)layoutDirection][(int)layoutAlignment] * halfDeltaX;
-            positionOffset.y += OffsetTableX[(int)layoutDirection][(int)layoutAlignment] * halfDetltaY;
+            positionOffset.y += OffsetTableX[(int)layoutDirection][(int)layoutAlignment] * halfDeltaY;
             // Gap left in the last line, e.g. 7 items in 3 columns leave 2 empty cells times (cell
             // plus spacing).
-            var lastAlginXDelta = (actualColumns - (rectChildren.Count % actualColumns)) * (cellSize.x + spacing.x);
-            var lastAlginYDelta = (actualRows - (rectChildren.Count % actualRows)) * (cellSize.y + spacing.y);
+            var lastAlignXDelta = (actualColumns - (rectChildren.Count % actualColumns)) * (cellSize.x + spacing.x);
+            var lastAlignYDelta = (actualRows - (rectChildren.Count % actualRows)) * (cellSize.y + spacing.y);
 
-            positionOffset2.x += OffsetTableY[(int)layoutDirection][(int)layoutAlignment]* lastAlginXDelta;
-            positionOffset2.y += OffsetTableY[(int)layoutDirection][(int)layoutAlignment] * lastAlginYDelta;
+            positionOffset2.x += OffsetTableY[(int)layoutDirection][(int)layoutAlignment]* lastAlignXDelta;
+            positionOffset2.y += OffsetTableY[(int)layoutDirection][(int)layoutAlignment] * lastAlignYDelta;
         }
 
         /// <summary>
