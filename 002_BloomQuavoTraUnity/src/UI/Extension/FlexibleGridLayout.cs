@@ -38,7 +38,7 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
 
         protected UnityEngine.Vector2 positionOffset = Vector2.zero;
         protected Vector2Int alignRowColumn = new Vector2Int(-1, -1);
-        protected UnityEngine.Vector2 positionOffset2 = Vector2.zero;
+        protected UnityEngine.Vector2 lastLineOffset = Vector2.zero;
 
         [SerializeField] protected Direction m_LayoutDirection;
         [SerializeField] protected TextAnchor m_LayoutAlignment;
@@ -93,11 +93,11 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
             // Only the partly filled row or column gets the extra offset for the incomplete line.
             if (row == alignRowColumn.x)
             {
-                x += positionOffset2.x;
+                x += lastLineOffset.x;
             }
             if (column == alignRowColumn.y)
             {
-                y += positionOffset2.y;
+                y += lastLineOffset.y;
             }
         }
 
@@ -169,7 +169,7 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
         protected void CalculateLayoutOffset()
         {
             positionOffset = Vector2.zero;
-            positionOffset2 = Vector2.zero;
+            lastLineOffset = Vector2.zero;
 
             alignRowColumn = new Vector2Int(-1, -1);
             actualRows = rows;
@@ -239,8 +239,8 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
             var lastAlignXDelta = (actualColumns - (rectChildren.Count % actualColumns)) * (cellSize.x + spacing.x);
             var lastAlignYDelta = (actualRows - (rectChildren.Count % actualRows)) * (cellSize.y + spacing.y);
 
-            positionOffset2.x += OffsetTableY[(int)layoutDirection][(int)layoutAlignment]* lastAlignXDelta;
-            positionOffset2.y += OffsetTableY[(int)layoutDirection][(int)layoutAlignment] * lastAlignYDelta;
+            lastLineOffset.x += OffsetTableY[(int)layoutDirection][(int)layoutAlignment]* lastAlignXDelta;
+            lastLineOffset.y += OffsetTableY[(int)layoutDirection][(int)layoutAlignment] * lastAlignYDelta;
         }
 
         /// <summary>
