@@ -113,7 +113,7 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
                 panelName = Panels[0].name;
             }
 
-            var preview = focusPanel;
+            var previous = focusPanel;
 
             if (focusPanel != null && !string.IsNullOrEmpty(panelName))
             {
@@ -132,7 +132,7 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
 
             if (focusPanel == null)
             {
-                var panel = GetPannel(panelName);
+                var panel = GetPanel(panelName);
                 if (panel == null)
                 {
                     return;
@@ -164,14 +164,14 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
                 }
             }
 
-            if (preview != null)
+            if (previous != null)
             {
                 // Only a full panel hides the panel it replaces. The hidden panel is remembered so
                 // ProcessFocusPanelClosed can bring it back.
-                if (preview != focusPanel && focusPanel.IsFullPanel)
+                if (previous != focusPanel && focusPanel.IsFullPanel)
                 {
-                    openedPanels.Add(preview);
-                    preview.gameObject.SetActive(false);
+                    openedPanels.Add(previous);
+                    previous.gameObject.SetActive(false);
                 }
             }
         }
@@ -203,7 +203,7 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
             }
         }
 
-        private UIPanel GetPannel(string panelName)
+        private UIPanel GetPanel(string panelName)
         {
             foreach (Transform child in transform)
             {
