@@ -125,13 +125,13 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
                 instance.name = pageName;
                 page = instance.GetComponent<UIPage>();
                 // The instance is renamed to pageName so that UIPage.Name matches the key.
-                // HandleOpendPage removes cached pages by that name.
+                // HandleOpenedPage removes cached pages by that name.
                 allPages[pageName] = page;
             }
 
             // The previous top page has to be handled before the new page goes to index 0, because
-            // HandleOpendPage reads and removes openPages[0].
-            HandleOpendPage(page);
+            // HandleOpenedPage reads and removes openPages[0].
+            HandleOpenedPage(page);
 
             // A page hidden under another comes back to the top, listed once.
             openPages.Remove(page);
@@ -217,7 +217,7 @@ namespace Bloom.QuavoTra.Unity.UI.Extension
         /// same page is reopening. Stack hides it and keeps it listed. When the same page reopens,
         /// the entry is removed so it is not inserted twice.
         /// </summary>
-        private void HandleOpendPage(UIPage newPage)
+        private void HandleOpenedPage(UIPage newPage)
         {
             if (openPages.Count <= 0)
             {
