@@ -79,8 +79,8 @@ namespace Bloom.QuavoTra.Unity
         {
             CategoryFiltersMap = new Dictionary<string, LogLevel>();
             if (CategoryFilters == null) return;
-            foreach (var CatetoryLevel in CategoryFilters)
-                CategoryFiltersMap.Add(CatetoryLevel.CategoryName, CatetoryLevel.FilterLevel);
+            foreach (var categoryLevel in CategoryFilters)
+                CategoryFiltersMap.Add(categoryLevel.CategoryName, categoryLevel.FilterLevel);
         }
 
         protected void OnEnable()
