@@ -81,17 +81,17 @@ namespace Bloom.QuavoTra.Unity
         /// <summary>
         /// 由 <see cref="TipAgent"/> 调用添加Tip并检查队列是否可运行.
         /// </summary>
-        /// <param name="queneName"></param>
+        /// <param name="queueName"></param>
         /// <param name="go"></param>
-        public void QueueTip(string queneName, GameObject go)
+        public void QueueTip(string queueName, GameObject go)
         {
-            if (!queuedTips.ContainsKey(queneName))
+            if (!queuedTips.ContainsKey(queueName))
             {
-                queuedTips.Add(queneName, new Queue<GameObject>());
+                queuedTips.Add(queueName, new Queue<GameObject>());
             }
 
             // Update starts it when its turn comes, after ShowTip has recorded its id.
-            queuedTips[queneName].Enqueue(go);
+            queuedTips[queueName].Enqueue(go);
         }
 
         /// <summary>
