@@ -17,11 +17,11 @@ namespace Bloom.QuavoTra.Unity
 
             // With both components present, the Animator's current clip on layer 0 overrides the
             // Animation clip.
-            if (TryGetComponent(out Animator animtor))
+            if (TryGetComponent(out Animator animator))
             {
                 // Evaluated first: before its first update an Animator reports no current clip.
-                animtor.Update(0);
-                playingClip = animtor.GetCurrentAnimatorClipInfo(0)[0].clip;
+                animator.Update(0);
+                playingClip = animator.GetCurrentAnimatorClipInfo(0)[0].clip;
             }
             
             AnimationEvent animationEvent = new AnimationEvent();
