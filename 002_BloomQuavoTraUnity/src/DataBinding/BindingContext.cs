@@ -78,7 +78,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
 
         /// <summary>
         /// Built lazily on first read; later changes come through UpdateOverridePathNodes or
-        /// TryUpdatingInRuning.
+        /// TryUpdatingInRunning.
         /// </summary>
         public int Depth
         {
@@ -257,14 +257,14 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         {
             if (!this.enabled) return;
             if (!gameObject.activeInHierarchy) return;
-            TryUpdatingInRuning();
+            TryUpdatingInRunning();
         }
 
         /// <summary>
         /// Bindings are stopped before the path changes and restarted afterwards, so none reads a
         /// half-updated path.
         /// </summary>
-        private void TryUpdatingInRuning()
+        private void TryUpdatingInRunning()
         {
             if (!IsNeedUpdating(out var target, out var target_depth, out var depth_offset))
                 return;
@@ -415,7 +415,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             // enabled.
             if (gameObject.activeInHierarchy)
             {
-                TryUpdatingInRuning();
+                TryUpdatingInRunning();
             }
             else
             {
@@ -448,7 +448,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
 
             if (gameObject.activeInHierarchy)
             {
-                TryUpdatingInRuning();
+                TryUpdatingInRunning();
             }
         }
 
@@ -480,7 +480,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
 
             if (gameObject.activeInHierarchy)
             {
-                TryUpdatingInRuning();
+                TryUpdatingInRunning();
             }
         }
 
@@ -695,7 +695,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             if (anchor == null && content != parsedAnchorContent) return;
             if (_ParseAnchor(anchor))
             {
-                TryUpdatingInRuning();
+                TryUpdatingInRunning();
                 parsedAnchorContent = content;
             }
         }
@@ -711,7 +711,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
                 var context = TempBindingContextList[i];
                 if (context._ParseAnchor(anchor))
                 {
-                    context.TryUpdatingInRuning();
+                    context.TryUpdatingInRunning();
                 }
             }
         }
