@@ -675,11 +675,11 @@ namespace Bloom.QuavoTra.Unity.DataBinding
 
         private static int CompareExecuteOrder(IDBaseDataBinding a, IDBaseDataBinding b)
         {
-            var q = GetDefaultExecutionOrder(a);
-            var p = GetDefaultExecutionOrder(b);
-            var aa = q == null ? 0 : q.order;
-            var bb = p == null ? 0 : p.order;
-            return bb - aa;
+            var attributeA = GetDefaultExecutionOrder(a);
+            var attributeB = GetDefaultExecutionOrder(b);
+            var orderA = attributeA == null ? 0 : attributeA.order;
+            var orderB = attributeB == null ? 0 : attributeB.order;
+            return orderB - orderA;
         }
 
         private UIContentAnchor parsedAnchorContent;
