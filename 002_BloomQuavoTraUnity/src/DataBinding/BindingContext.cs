@@ -580,7 +580,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             if(value < 0) value = count - 1;
             if (value >= count) value = 0;
 
-            using var full_path2 = GetFullPath();
+            using var own_path = GetFullPath();
 
             // Without a linked target the index is changed directly in this path.
             if (linkTarget == null)
@@ -606,9 +606,9 @@ namespace Bloom.QuavoTra.Unity.DataBinding
                     continue;
                 }
 
-                using var full_path3 = bc.GetFullPath();
+                using var bc_path = bc.GetFullPath();
                 
-                if(!full_path2.Span.SequenceEqual(full_path3.Span) )
+                if(!own_path.Span.SequenceEqual(bc_path.Span) )
                 {
                     if(target_tr.transform.parent == null) break;
                     
