@@ -231,7 +231,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
                 DBase.Instance.UnsubscribeData(path, OnChangeCallback);
             }
 
-            OnChangeCallback = RecieveValue;
+            OnChangeCallback = ReceiveValue;
             DBase.Instance.SubscribeData(path, OnChangeCallback);
         }
 
@@ -246,7 +246,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             OnChangeCallback = null;
         }
 
-        private void RecieveValue(T value, bool exist)
+        private void ReceiveValue(T value, bool exist)
         {
             // Notifies when existence flips or the value changes. Equal values that keep existing
             // produce no callback.
@@ -291,7 +291,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
                 DBase.Instance.UnsubscribeExistence(path, OnChangeCallback);
             }
 
-            OnChangeCallback = RecieveValue;
+            OnChangeCallback = ReceiveValue;
             DBase.Instance.SubscribeExistence(path, OnChangeCallback);
         }
 
@@ -309,7 +309,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             OnChangeCallback = null;
         }
 
-        private void RecieveValue(DBase.DataExistence exist)
+        private void ReceiveValue(DBase.DataExistence exist)
         {
             // Only a change in existence notifies. Any state other than Deleted counts as
             // existing.
