@@ -134,13 +134,13 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 			}
 		}
 
-		public override void OnSubscribeChanged(IDBaseSubscriber sub0)
+		public override void OnSubscribeChanged(IDBaseSubscriber subscriber)
 		{
-			var sub = sub0 as DBaseSubscriber<string>;
+			var sub = subscriber as DBaseSubscriber<string>;
 			// Notifications that are not for a rid subscriber go to the base binding.
 			if (sub == null || !ridSubscribers.ContainsValue(sub))
 			{
-				base.OnSubscribeChanged(sub0);
+				base.OnSubscribeChanged(subscriber);
 				return;
 			}
 
@@ -154,17 +154,17 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 				}
 			}
 
-			var rid0OK = allRids.TryGetValue(key, out var rid0);
-			var rid1 = sub.Value;
-			string removeRid = rid0OK ? rid0 : null;
-			string addRid = rid1;
+			var hadOldRid = allRids.TryGetValue(key, out var oldRid);
+			var newRid = sub.Value;
+			string removeRid = hadOldRid ? oldRid : null;
+			string addRid = newRid;
 
 			if (!sub.ValueExist)
 			{
 				addRid = null;
 				allRids.Remove(key);
 			}
-			else if (rid1 == rid0)
+			else if (newRid == oldRid)
 			{
 				removeRid = null;
 				addRid = null;
@@ -175,26 +175,26 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 				// duplicate.
 				foreach (var kvp in allRids)
 				{
-					if (kvp.Value == rid1)
+					if (kvp.Value == newRid)
 					{
 						addRid = null;
 						break;
 					}
 				}
 
-				allRids[key] = rid1;
-				if (ridItems.TryGetValue(rid1, out var item))
+				allRids[key] = newRid;
+				if (ridItems.TryGetValue(newRid, out var item))
 				{
 					// An existing item for this rid is re-notified with the new index.
 					int.TryParse(key, out var index);
-					listItem.UpdateItemIndex(item, index, rid1);
+					listItem.UpdateItemIndex(item, index, newRid);
 				}
 			}
 
 			// The old rid's item is kept while any key still maps to it.
 			foreach (var kvp in allRids)
 			{
-				if (kvp.Value == rid0)
+				if (kvp.Value == oldRid)
 				{
 					removeRid = null;
 					break;
