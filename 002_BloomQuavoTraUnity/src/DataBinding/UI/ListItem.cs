@@ -74,13 +74,13 @@ namespace Bloom.QuavoTra.Unity.DataBinding.UI
 
 		public void UpdateItemIndex(GameObject item, int index, string name)
 		{
-			var parent = item.transform;
+			var itemTransform = item.transform;
 			// Moved to its index as InstantiateItem places a new clone.
 			if (index >= 0)
 			{
-				SetItemSiblingIndex(parent, index);
+				SetItemSiblingIndex(itemTransform, index);
 			}
-			NotifyChildrenItemInstantiate(itemTemplate.transform, parent, index, name);
+			NotifyChildrenItemInstantiate(itemTemplate.transform, itemTransform, index, name);
 		}
 
 		public void InstantiateItem(int index) { InstantiateItem(index, null); }
