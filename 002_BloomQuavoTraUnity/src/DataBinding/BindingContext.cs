@@ -78,7 +78,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
 
         /// <summary>
         /// Built lazily on first read; later changes come through UpdateOverridePathNodes or
-        /// TryUpdatingInRuning.
+        /// TryUpdatingInRunning.
         /// </summary>
         public int Depth
         {
@@ -257,14 +257,14 @@ namespace Bloom.QuavoTra.Unity.DataBinding
         {
             if (!this.enabled) return;
             if (!gameObject.activeInHierarchy) return;
-            TryUpdatingInRuning();
+            TryUpdatingInRunning();
         }
 
         /// <summary>
         /// Bindings are stopped before the path changes and restarted afterwards, so none reads a
         /// half-updated path.
         /// </summary>
-        private void TryUpdatingInRuning()
+        private void TryUpdatingInRunning()
         {
             if (!IsNeedUpdating(out var target, out var target_depth, out var depth_offset))
                 return;
@@ -415,7 +415,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             // enabled.
             if (gameObject.activeInHierarchy)
             {
-                TryUpdatingInRuning();
+                TryUpdatingInRunning();
             }
             else
             {
@@ -448,7 +448,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
 
             if (gameObject.activeInHierarchy)
             {
-                TryUpdatingInRuning();
+                TryUpdatingInRunning();
             }
         }
 
@@ -480,7 +480,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
 
             if (gameObject.activeInHierarchy)
             {
-                TryUpdatingInRuning();
+                TryUpdatingInRunning();
             }
         }
 
@@ -580,7 +580,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             if(value < 0) value = count - 1;
             if (value >= count) value = 0;
 
-            using var full_path2 = GetFullPath();
+            using var own_path = GetFullPath();
 
             // Without a linked target the index is changed directly in this path.
             if (linkTarget == null)
@@ -606,9 +606,9 @@ namespace Bloom.QuavoTra.Unity.DataBinding
                     continue;
                 }
 
-                using var full_path3 = bc.GetFullPath();
+                using var bc_path = bc.GetFullPath();
                 
-                if(!full_path2.Span.SequenceEqual(full_path3.Span) )
+                if(!own_path.Span.SequenceEqual(bc_path.Span) )
                 {
                     if(target_tr.transform.parent == null) break;
                     
@@ -675,11 +675,11 @@ namespace Bloom.QuavoTra.Unity.DataBinding
 
         private static int CompareExecuteOrder(IDBaseDataBinding a, IDBaseDataBinding b)
         {
-            var q = GetDefaultExecutionOrder(a);
-            var p = GetDefaultExecutionOrder(b);
-            var aa = q == null ? 0 : q.order;
-            var bb = p == null ? 0 : p.order;
-            return bb - aa;
+            var attributeA = GetDefaultExecutionOrder(a);
+            var attributeB = GetDefaultExecutionOrder(b);
+            var orderA = attributeA == null ? 0 : attributeA.order;
+            var orderB = attributeB == null ? 0 : attributeB.order;
+            return orderB - orderA;
         }
 
         private UIContentAnchor parsedAnchorContent;
@@ -695,7 +695,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
             if (anchor == null && content != parsedAnchorContent) return;
             if (_ParseAnchor(anchor))
             {
-                TryUpdatingInRuning();
+                TryUpdatingInRunning();
                 parsedAnchorContent = content;
             }
         }
@@ -711,7 +711,7 @@ namespace Bloom.QuavoTra.Unity.DataBinding
                 var context = TempBindingContextList[i];
                 if (context._ParseAnchor(anchor))
                 {
-                    context.TryUpdatingInRuning();
+                    context.TryUpdatingInRunning();
                 }
             }
         }
